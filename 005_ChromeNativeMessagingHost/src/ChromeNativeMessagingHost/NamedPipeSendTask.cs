@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+/*
+ * Native Messaging Host for DorbeTo™ Browser Extension
+ */
+namespace ChromeNativeMessagingHost
+{
+    public class NamedPipeSendTask : INamedPipeSendTask
+    {
+        /** 送信キュー最大サイズ */
+        private const int MAX_QUEUE_SIZE = 100;
+
+        /** 送信キュー */
+        private readonly Queue<String> messageQueue = new Queue<String>(MAX_QUEUE_SIZE);
+
+        /** スレッド制御用ロックオブジェクト */
+        private AutoResetEvent notifyEvent = new AutoResetEvent(false);
+
+        /** 送信スレッド */
+        private Thread processThread;
+
+        /** 排他制御用ロックオブジェクト */
+        private readonly object locker = new object();
+
+        /*
+         * 送信キューにデータメッセージを追加する
+         */
+        public void AddMessageQueue(string jsonMessage)
+        {
+            lock (locker)
+            {
+                // キューの上限より少なければ、追加する
+                if (messageQueue.Count <= MAX_QUEUE_SIZE)
+                {
+                    messageQueue.Enqueue(jsonMessage);
+                }
+            }
+            // メッセージを追加したのでシグナル状態に
+            notifyEvent.Set();
+        }
+
+        /*
+         * 送信キューに送信スレッド開始
+         */
+        public void StartProcessAsync()
+        {
+
+            processThread = new Thread(() =>
+            {
+                // 無限ループ
+                while (true)
+                {
+                    try
+                    {
+                        // メッセージがキューにはいるまでは実行しない
+                        notifyEvent.WaitOne();
+                        lock (locker)
+                        {
+                            // 送信するキューがある場合は送信する
+                            while (messageQueue.Count > 0)
+                            {
+                                NamedPipeUtil.sendMessage(messageQueue.Dequeue());
+                            }
+                        }
+                    }
+                    catch (Exception) { }
+                }
+            });
+
+            processThread.Start();
+        }
+
+        /*
+         * processThreadスレッドが生存している場合スレッドの回収、利用リソースを開放する
+         */
+        public void CancelProcess()
+        {
+            if (processThread != null)
+            {
+                processThread.Abort();
+            }
+        }
+    }
+}

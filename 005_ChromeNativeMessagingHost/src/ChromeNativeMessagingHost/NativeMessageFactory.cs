@@ -1,0 +1,67 @@
+using System;
+using System.Linq;
+
+/*
+ * Native Messaging Host for DorbeTo™ Browser Extension
+ */
+namespace ChromeNativeMessagingHost
+{
+    public static class NativeMessageFactory
+    {
+        // 0x00010000
+        private const uint START_RECORD_ID = 65536;
+        // 0x00020000
+        private const uint STOP_RECORD_ID = 131072;
+        // 0x00030000
+        private const uint START_GET_VALUE = 196608;
+        // 0x00040000
+        private const uint CANCEL_GET_VALUE = 262144;
+        // 0x00050000
+        private const uint OPERATE_BROWSER = 327680;
+
+        /**
+         * dllから連携された通知を解析しJSON形式のデータを作成する
+         */
+        public static String CreateJsonMessage(byte[] messageBytes, string commandValue)
+        {
+
+            string nativeMessages = "";
+
+            // コマンドIDの解析
+            // 配列コピー4byte
+            byte[] commandheader = new byte[4];
+            Array.Copy(messageBytes, 4, commandheader, 0, 4);
+            uint commandId = BitConverter.ToUInt32(commandheader.Reverse().ToArray(), 0);
+
+            // JSON種別毎にネイティブメッセージのフォーマットに変換する
+            switch (commandId)
+            {
+                // 記録開始
+                case START_RECORD_ID:
+                    nativeMessages = "{ \"command\" : \"start_record\", \"target_title\" : \"" + commandValue + "\" }";
+                    break;
+
+                // 記録終了
+                case STOP_RECORD_ID:
+                    nativeMessages = "{ \"command\" : \"stop_record\", \"target_title\" : \"" + commandValue + "\" }";
+                    break;
+
+                // 値の取得開始
+                case START_GET_VALUE:
+                    nativeMessages = "{ \"command\" : \"start_get_value\", \"target_title\" : \"" + commandValue + "\" }";
+                    break;
+
+                // 値の取得終了
+                case CANCEL_GET_VALUE:
+                    nativeMessages = "{ \"command\" : \"cancel_get_value\", \"target_title\" : \"" + commandValue + "\" }";
+                    break;
+
+                // ブラウザ操作
+                case OPERATE_BROWSER:
+                    nativeMessages = $"{{ \"command\" : \"operate_browser\", \"message\" : \"{commandValue}\" }}";
+                    break;
+            }
+            return nativeMessages;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace FirefoxNativeMessagingHost
+{
+    public interface INamedPipeSendTask
+    {
+        void AddMessageQueue(string jsonMessage);
+        void StartProcessAsync();
+    }
+}

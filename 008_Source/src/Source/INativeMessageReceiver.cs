@@ -1,0 +1,7 @@
+namespace FirefoxNativeMessagingHost
+{
+    public interface INativeMessageReceiver
+    {
+        void NotifyTargetDocumentTitle(string targetDocumentTitle);
+    }
+}
