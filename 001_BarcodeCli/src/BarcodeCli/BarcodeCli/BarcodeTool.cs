@@ -120,30 +120,30 @@ namespace BarcodeCli
 
             // テキストの書込文字の末尾から余計なスペースを削除する。
             string qrText = request.Body;
-            BarcodeFormat format = ZXing.BarcodeFormat.Ean13;
+            BarcodeFormat format = ZXing.BarcodeFormat.EAN_13;
             if (type == Messages.Text4())
             {
-                format = ZXing.BarcodeFormat.Ean13;
+                format = ZXing.BarcodeFormat.EAN_13;
             }
             else if (type == Messages.Text5())
             {
-                format = ZXing.BarcodeFormat.Itf;
+                format = ZXing.BarcodeFormat.ITF;
             }
             else if (type == Messages.Text6())
             {
-                format = ZXing.BarcodeFormat.Ean8;
+                format = ZXing.BarcodeFormat.EAN_8;
             }
             else if (type == Messages.Text7())
             {
-                format = ZXing.BarcodeFormat.Code39;
+                format = ZXing.BarcodeFormat.CODE_39;
             }
             else if (type == Messages.Text8())
             {
-                format = ZXing.BarcodeFormat.Code93;
+                format = ZXing.BarcodeFormat.CODE_93;
             }
             else if (type == Messages.Text9())
             {
-                format = ZXing.BarcodeFormat.Code128;
+                format = ZXing.BarcodeFormat.CODE_128;
             }
             else
             {
@@ -186,7 +186,7 @@ namespace BarcodeCli
             string charset = request.Charset;
             string type = request.Level;
             string qrText = request.Body;
-            writer.Format = ZXing.BarcodeFormat.QrCode;
+            writer.Format = ZXing.BarcodeFormat.QR_CODE;
             ErrorCorrectionLevel level = ErrorCorrectionLevel.M;
             if (type == Messages.Text10())
             {
