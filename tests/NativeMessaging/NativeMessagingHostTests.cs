@@ -1,0 +1,124 @@
+using System.Collections.Generic;
+using System.Web.Script.Serialization;
+using Xunit;
+
+namespace DorbeTo.Tests.NativeMessaging
+{
+    /// <summary>
+    /// ネイティブメッセージングホスト(005 Chrome/Edge、008 Firefox)を、ブラウザが起動するとおりに起動し、
+    /// ブラウザとアプリの間の中継を確かめる。
+    /// </summary>
+    public class NativeMessagingHostTests
+    {
+        private const uint StartRecord = 0x00010000, StopRecord = 0x00020000, DetectAction = 1, Quit = 9;
+
+        private const string Title = "記録するページ";
+
+        private static Dictionary<string, object> Parse(string json)
+        {
+            return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
+        }
+
+        private static string Action(string pageTitle, string url)
+        {
+            return "{\"command\":\"detect_action\",\"pagetitle\":\"" + pageTitle + "\",\"url\":\"" + url + "\"}";
+        }
+
+        /// <summary>
+        /// アプリが記録を始め、ブラウザが start_record を受け取ったホスト
+        /// </summary>
+        private static HostSession Recording(string browser)
+        {
+            var host = new HostSession(browser);
+            host.AppSend(StartRecord, Title);
+            Assert.Equal("start_record", Parse(host.Receive())["command"]);
+            return host;
+        }
+
+        [Theory, InlineData("chrome.exe", " - Google Chrome"), InlineData("msedge.exe", ""), InlineData("firefox", " — Mozilla Firefox")]
+        public void AppToBrowser(string browser, string titleSuffix)
+        {
+            using (var host = new HostSession(browser))
+            {
+                host.AppSend(StartRecord, Title + titleSuffix);
+                var message = Parse(host.Receive());
+                Assert.Equal("start_record", message["command"]);
+                Assert.Equal(Title, message["target_title"]);
+            }
+        }
+
+        [Theory, InlineData("chrome.exe"), InlineData("msedge.exe"), InlineData("firefox")]
+        public void BrowserToApp(string browser)
+        {
+            using (var host = Recording(browser))
+            {
+                host.Send(Action(Title, "http://example.test/"));
+                var message = Parse(host.AppReceive(out uint command));
+                Assert.Equal(DetectAction, command);
+                Assert.Equal("detect_action", message["command"]);
+                Assert.Equal(Title, message["pagetitle"]);
+                Assert.Null(message["frame_xpath"]);
+            }
+        }
+
+        [Theory, InlineData("chrome.exe"), InlineData("firefox")]
+        public void ZeroLengthMessageEndsHost(string browser)
+        {
+            using (var host = new HostSession(browser))
+            {
+                host.Send("");
+                Assert.Equal("", host.AppReceive(out uint command));
+                Assert.Equal(Quit, command);
+                Assert.True(host.Process.WaitForExit(20000));
+            }
+        }
+
+        /// <summary>
+        /// 別ページのメッセージは捨て、既知のフレームのメッセージは XPath とルート URL を付けて送り、
+        /// 記録停止ではアプリに終了通知を送る。
+        /// </summary>
+        [Theory, InlineData("chrome.exe"), InlineData("firefox")]
+        public void RelayRules(string browser)
+        {
+            using (var host = Recording(browser))
+            {
+                host.Send(Action("別のページ", "http://other.test/"));
+                host.Send("{\"command\":\"notify_frame_info\",\"root_url\":\"http://example.test/\","
+                    + "\"frame_map\":\"{\\\"http://frame.test/\\\":\\\"/html/body/iframe[1]\\\"}\"}");
+                host.Send(Action("フレーム", "http://frame.test/"));
+                var message = Parse(host.AppReceive(out uint command));
+                Assert.Equal("フレーム", message["pagetitle"]);
+                Assert.Equal("/html/body/iframe[1]", message["frame_xpath"]);
+                Assert.Equal("http://example.test/", message["url"]);
+
+                host.AppSend(StopRecord, Title);
+                Assert.Equal("stop_record", Parse(host.Receive())["command"]);
+                Assert.Equal("", host.AppReceive(out command));
+                Assert.Equal(Quit, command);
+            }
+        }
+
+        /// <summary>
+        /// Chrome にも Edge にも起動されていない Chrome ホストはすぐ終わり、何も書かない
+        /// </summary>
+        [Fact]
+        public void ChromeHostStartedByNeitherBrowserEnds()
+        {
+            using (var process = Programs.Start("ChromeNativeMessagingHost.exe"))
+            {
+                try
+                {
+                    Assert.True(process.WaitForExit(20000));
+                    Assert.Equal("", process.StandardOutput.ReadToEnd());
+                }
+                finally
+                {
+                    if (!process.HasExited)
+                    {
+                        process.Kill();
+                    }
+                }
+            }
+        }
+    }
+}
