@@ -426,6 +426,8 @@ namespace DataList {
             public override Type BindToType(string assemblyName, string typeName) {
                 string name = new AssemblyName(assemblyName).Name;
                 bool allowed = name == typeof(DbTimeZoneInfo).Assembly.GetName().Name
+                    // TimeZoneInfo は TypeForwardedFrom により System.Core(3.5)の名前で直列化される
+                    || (name == "System.Core" && typeName.StartsWith("System.TimeZoneInfo"))
                     || (name == typeof(object).Assembly.GetName().Name
                         && !typeName.StartsWith("System.Security.")
                         && !typeName.StartsWith("System.Runtime.")
