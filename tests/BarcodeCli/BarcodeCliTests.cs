@@ -20,16 +20,9 @@ namespace DorbeTo.Tests.BarcodeCli
 
         private static int Run(byte[] stdin, out byte[] result)
         {
-            using (var process = Programs.Start("BarcodeCli.exe"))
-            {
-                process.StandardInput.BaseStream.Write(stdin, 0, stdin.Length);
-                process.StandardInput.Close();
-                var output = new MemoryStream();
-                process.StandardOutput.BaseStream.CopyTo(output);
-                Assert.True(process.WaitForExit(60000));
-                result = output.Length > 0 ? Crypt(output.ToArray(), false) : null;
-                return process.ExitCode;
-            }
+            int exitCode = Programs.Run("BarcodeCli.exe", "", stdin, out byte[] output, out _);
+            result = output.Length > 0 ? Crypt(output, false) : null;
+            return exitCode;
         }
 
         private static int Run(Dictionary<string, string> request, out byte[] result)

@@ -96,18 +96,7 @@ namespace DorbeTo.Tests.HostInstallers
 
         private static int Run(string exe, string arguments = "")
         {
-            using (var process = Programs.Start(exe, arguments))
-            {
-                try
-                {
-                    Assert.True(process.WaitForExit(60000));
-                    return process.ExitCode;
-                }
-                finally
-                {
-                    if (!process.HasExited) process.Kill();
-                }
-            }
+            return Programs.Run(exe, arguments, null, out _, out _);
         }
 
         private static object Value(RegistryKey hive, string path, string name = "")

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Reflection;
+using System.Text;
 using System.Web.Script.Serialization;
 using Exporting;
 using Xunit;
@@ -17,29 +18,9 @@ namespace DorbeTo.Tests.ImageExporter
     {
         private static int Run(string arguments, byte[] image, out string stdout, out string stderr)
         {
-            var process = Programs.Start("ImageExporter.exe", arguments);
-            try
-            {
-                var output = process.StandardOutput.ReadToEndAsync();
-                var error = process.StandardError.ReadToEndAsync();
-                if (image != null)
-                {
-                    process.StandardInput.BaseStream.Write(image, 0, image.Length);
-                }
-                process.StandardInput.Close();
-                Assert.True(process.WaitForExit(60000), "ImageExporter.exe did not exit");
-                stdout = output.Result;
-                stderr = error.Result;
-                return process.ExitCode;
-            }
-            finally
-            {
-                if (!process.HasExited)
-                {
-                    process.Kill();
-                }
-                process.Dispose();
-            }
+            int exitCode = Programs.Run("ImageExporter.exe", arguments, image, out byte[] output, out stderr);
+            stdout = Encoding.UTF8.GetString(output);
+            return exitCode;
         }
 
         /// <summary>

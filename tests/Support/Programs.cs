@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
+using Xunit;
 
 namespace DorbeTo.Tests
 {
@@ -29,6 +31,39 @@ namespace DorbeTo.Tests
                 WorkingDirectory = workDir ?? BinDir,
             };
             return Process.Start(info);
+        }
+
+        /// <summary>
+        /// 標準入力に stdin を書いて閉じ、終了を待って終了コードを返す(60秒で終わらなければ失敗)。
+        /// </summary>
+        internal static int Run(string exe, string arguments, byte[] stdin, out byte[] stdout, out string stderr)
+        {
+            using (var process = Start(exe, arguments))
+            {
+                try
+                {
+                    var output = new MemoryStream();
+                    var outputDone = process.StandardOutput.BaseStream.CopyToAsync(output);
+                    var error = process.StandardError.ReadToEndAsync();
+                    if (stdin != null)
+                    {
+                        process.StandardInput.BaseStream.Write(stdin, 0, stdin.Length);
+                    }
+                    process.StandardInput.Close();
+                    Assert.True(process.WaitForExit(60000), exe + " did not exit");
+                    outputDone.Wait();
+                    stdout = output.ToArray();
+                    stderr = error.Result;
+                    return process.ExitCode;
+                }
+                finally
+                {
+                    if (!process.HasExited)
+                    {
+                        process.Kill();
+                    }
+                }
+            }
         }
     }
 }
