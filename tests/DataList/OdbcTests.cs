@@ -52,18 +52,18 @@ namespace DorbeTo.Tests.DataList
             }
         }
 
-        private static void SendTimeZone(DataListApp app, string format)
+        private static void SendTimeZone(DataListApp app, string format, TimeZoneInfo zone = null)
         {
-            new BinaryFormatter().Serialize(app.Stream, new DbTimeZoneInfo(TimeZoneInfo.Utc, format));
+            new BinaryFormatter().Serialize(app.Stream, new DbTimeZoneInfo(zone ?? TimeZoneInfo.Utc, format));
         }
 
         /// <summary>
         /// 起動し、タイムゾーン情報、データソース名、ユーザー、パスワード、表名を送る
         /// </summary>
-        private static DataListApp Start(string dsn = Dsn, string table = "items")
+        private static DataListApp Start(string dsn = Dsn, string table = "items", TimeZoneInfo zone = null)
         {
             var app = new DataListApp(ChildProcessConst.StartDbConnect);
-            SendTimeZone(app, Format);
+            SendTimeZone(app, Format, zone);
             app.Send(dsn, "", "", table);
             return app;
         }
@@ -88,6 +88,31 @@ namespace DorbeTo.Tests.DataList
                 Assert.Equal(new object[] { "changed", new DateTimeOffset(2024, 5, 6, 7, 8, 9, TimeSpan.Zero).LocalDateTime },
                     Sql("SELECT name, at FROM items WHERE id = 2"));
                 app.Remove();
+            }
+        }
+
+        /// <summary>
+        /// 夏時間のあるゾーン(UTC-5、米国の夏時間)で書いた夏の値は同じ値で読め、
+        /// DB には子のローカル(America/New_York)の同じ時刻が入る
+        /// </summary>
+        [Fact]
+        public void SummerTimeValueReadsBackAsSet()
+        {
+            var twoAm = new DateTime(1, 1, 1, 2, 0, 0);
+            var rule = TimeZoneInfo.AdjustmentRule.CreateAdjustmentRule(DateTime.MinValue.Date, DateTime.MaxValue.Date, TimeSpan.FromHours(1),
+                TimeZoneInfo.TransitionTime.CreateFloatingDateRule(twoAm, 3, 2, DayOfWeek.Sunday),
+                TimeZoneInfo.TransitionTime.CreateFloatingDateRule(twoAm, 11, 1, DayOfWeek.Sunday));
+            var zone = TimeZoneInfo.CreateCustomTimeZone("US-5", TimeSpan.FromHours(-5), "US-5", "EST", "EDT", new[] { rule });
+            Environment.SetEnvironmentVariable("TZ", "America/New_York");
+            using (var app = Start(zone: zone))
+            {
+                Environment.SetEnvironmentVariable("TZ", null);
+                Opened(app);
+                string[] row = { "1", "name1", "2023/07/04 12:00:00", "1.5" };
+                Assert.Equal(row, app.SetData(0, row));
+                Assert.Equal("OK", app.Line());
+                Assert.Equal(row, app.Read(0));
+                Assert.Equal(new DateTime(2023, 7, 4, 12, 0, 0), Sql("SELECT at FROM items WHERE id = 1")[0]);
             }
         }
 

@@ -156,7 +156,7 @@ namespace DataList.Odbc {
             foreach(var format in timeZoneFormats) {
                 try {
                     var dateTime = DateTime.ParseExact(source, format.TimeFormat, new CultureInfo("ja-JP"));
-                    var dto = new DateTimeOffset(dateTime, format.TimeZoneInfo.BaseUtcOffset);
+                    var dto = new DateTimeOffset(dateTime, format.TimeZoneInfo.GetUtcOffset(dateTime));
                     return dto.ToUnixTimeMilliseconds();
                 } catch {
                     // nop

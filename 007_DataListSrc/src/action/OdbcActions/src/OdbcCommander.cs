@@ -294,7 +294,8 @@ namespace DataList.Odbc
             int second = ReadInt();
             int milli = ReadInt() / 1000000;
 
-            var timestamp = new DateTimeOffset(year, month, day, hour, minute, second, milli, TimeZoneInfo.Local.BaseUtcOffset);
+            var localTime = new DateTime(year, month, day, hour, minute, second, milli);
+            var timestamp = new DateTimeOffset(localTime, TimeZoneInfo.Local.GetUtcOffset(localTime));
 
             return timestamp.ToUnixTimeMilliseconds();
         }
