@@ -58,9 +58,14 @@ namespace DorbeTo.Tests.NativeMessaging
         {
             byte[] body = Encoding.UTF8.GetBytes(json);
             Stream stdin = Process.StandardInput.BaseStream;
-            stdin.Write(BitConverter.GetBytes(body.Length), 0, 4);
-            stdin.Write(body, 0, body.Length);
-            stdin.Flush();
+            // ホストが読むのをやめれば、パイプに収まらないメッセージの書き込みは終わらない
+            var write = Task.Run(() =>
+            {
+                stdin.Write(BitConverter.GetBytes(body.Length), 0, 4);
+                stdin.Write(body, 0, body.Length);
+                stdin.Flush();
+            });
+            Assert.True(write.Wait(Timeout), "message not read");
         }
 
         /// <summary>

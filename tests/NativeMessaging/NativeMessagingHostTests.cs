@@ -35,28 +35,37 @@ namespace DorbeTo.Tests.NativeMessaging
             return host;
         }
 
+        /// <summary>
+        /// " と \ を含むタイトルも JSON の文字列としてそのまま届く
+        /// </summary>
         [Theory, InlineData("chrome.exe", " - Google Chrome"), InlineData("msedge.exe", ""), InlineData("firefox", " — Mozilla Firefox")]
         public void AppToBrowser(string browser, string titleSuffix)
         {
+            const string title = "検索結果 \"注文\" C:\\work";
             using (var host = new HostSession(browser))
             {
-                host.AppSend(StartRecord, Title + titleSuffix);
+                host.AppSend(StartRecord, title + titleSuffix);
                 var message = Parse(host.Receive());
                 Assert.Equal("start_record", message["command"]);
-                Assert.Equal(Title, message["target_title"]);
+                Assert.Equal(title, message["target_title"]);
             }
         }
 
+        /// <summary>
+        /// パイプの1回の読み込みに収まらない長いメッセージも全部届く
+        /// </summary>
         [Theory, InlineData("chrome.exe"), InlineData("msedge.exe"), InlineData("firefox")]
         public void BrowserToApp(string browser)
         {
+            string url = "http://example.test/?q=" + new string('x', 300000);
             using (var host = Recording(browser))
             {
-                host.Send(Action(Title, "http://example.test/"));
+                host.Send(Action(Title, url));
                 var message = Parse(host.AppReceive(out uint command));
                 Assert.Equal(DetectAction, command);
                 Assert.Equal("detect_action", message["command"]);
                 Assert.Equal(Title, message["pagetitle"]);
+                Assert.Equal(url, message["url"]);
                 Assert.Null(message["frame_xpath"]);
             }
         }

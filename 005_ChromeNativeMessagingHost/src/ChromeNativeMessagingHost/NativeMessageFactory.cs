@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using System;
 using System.Linq;
 
@@ -32,33 +33,34 @@ namespace ChromeNativeMessagingHost
             byte[] commandheader = new byte[4];
             Array.Copy(messageBytes, 4, commandheader, 0, 4);
             uint commandId = BitConverter.ToUInt32(commandheader.Reverse().ToArray(), 0);
+            string quotedValue = JsonConvert.ToString(commandValue);
 
             // JSON種別毎にネイティブメッセージのフォーマットに変換する
             switch (commandId)
             {
                 // 記録開始
                 case START_RECORD_ID:
-                    nativeMessages = "{ \"command\" : \"start_record\", \"target_title\" : \"" + commandValue + "\" }";
+                    nativeMessages = "{ \"command\" : \"start_record\", \"target_title\" : " + quotedValue + " }";
                     break;
 
                 // 記録終了
                 case STOP_RECORD_ID:
-                    nativeMessages = "{ \"command\" : \"stop_record\", \"target_title\" : \"" + commandValue + "\" }";
+                    nativeMessages = "{ \"command\" : \"stop_record\", \"target_title\" : " + quotedValue + " }";
                     break;
 
                 // 値の取得開始
                 case START_GET_VALUE:
-                    nativeMessages = "{ \"command\" : \"start_get_value\", \"target_title\" : \"" + commandValue + "\" }";
+                    nativeMessages = "{ \"command\" : \"start_get_value\", \"target_title\" : " + quotedValue + " }";
                     break;
 
                 // 値の取得終了
                 case CANCEL_GET_VALUE:
-                    nativeMessages = "{ \"command\" : \"cancel_get_value\", \"target_title\" : \"" + commandValue + "\" }";
+                    nativeMessages = "{ \"command\" : \"cancel_get_value\", \"target_title\" : " + quotedValue + " }";
                     break;
 
                 // ブラウザ操作
                 case OPERATE_BROWSER:
-                    nativeMessages = $"{{ \"command\" : \"operate_browser\", \"message\" : \"{commandValue}\" }}";
+                    nativeMessages = $"{{ \"command\" : \"operate_browser\", \"message\" : {quotedValue} }}";
                     break;
             }
             return nativeMessages;

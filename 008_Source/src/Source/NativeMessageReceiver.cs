@@ -125,7 +125,16 @@ namespace FirefoxNativeMessagingHost
             }
 
             var messageBytes = new byte[len];
-            stdin.Read(messageBytes, 0, len);
+            var offset = 0;
+            while (offset < len)
+            {
+                var read = stdin.Read(messageBytes, offset, len - offset);
+                if (read <= 0)
+                {
+                    break;
+                }
+                offset += read;
+            }
 
             return System.Text.Encoding.UTF8.GetString(messageBytes);
         }
