@@ -14,10 +14,13 @@
 static char *messages[256];
 static int messageCount;
 
+/* Windows の POINT (値渡し) */
+typedef struct { int32_t x, y; } POINT;
+
 /* x, y が 0 以上なら Java のウィンドウの上、それ以外はウィンドウなし */
-void *WindowFromPoint(int x, int y)
+void *WindowFromPoint(POINT point)
 {
-    return x >= 0 && y >= 0 ? JAVA_WINDOW : NULL;
+    return point.x >= 0 && point.y >= 0 ? JAVA_WINDOW : NULL;
 }
 
 uint32_t GetWindowThreadProcessId(void *hWnd, uint32_t *lpdwProcessId)

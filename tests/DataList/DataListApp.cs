@@ -23,10 +23,13 @@ namespace DorbeTo.Tests.DataList
         private readonly StreamReader reader;
         private readonly StreamWriter writer;
 
-        internal DataListApp(string mode)
+        /// <summary>
+        /// user: 子プロセスの利用者名(USER)。null なら試験のプロセスと同じ
+        /// </summary>
+        internal DataListApp(string mode, string user = null)
         {
             listener.Start();
-            process = Programs.Start(ChildProcessConst.ExeName, mode + " " + ((IPEndPoint)listener.LocalEndpoint).Port);
+            process = Programs.Start(ChildProcessConst.ExeName, mode + " " + ((IPEndPoint)listener.LocalEndpoint).Port, user: user);
             Assert.Equal(ChildProcessConst.MessageOk, StreamCommandUtil.ReadWithTimer(process.StandardOutput, Timeout));
             Task<TcpClient> accept = listener.AcceptTcpClientAsync();
             Assert.True(accept.Wait(Timeout));

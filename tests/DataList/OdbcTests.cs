@@ -60,9 +60,9 @@ namespace DorbeTo.Tests.DataList
         /// <summary>
         /// 起動し、タイムゾーン情報、データソース名、ユーザー、パスワード、表名を送る
         /// </summary>
-        private static DataListApp Start(string dsn = Dsn, string table = "items", TimeZoneInfo zone = null)
+        private static DataListApp Start(string dsn = Dsn, string table = "items", TimeZoneInfo zone = null, string user = null)
         {
-            var app = new DataListApp(ChildProcessConst.StartDbConnect);
+            var app = new DataListApp(ChildProcessConst.StartDbConnect, user);
             SendTimeZone(app, Format, zone);
             app.Send(dsn, "", "", table);
             return app;
@@ -113,6 +113,34 @@ namespace DorbeTo.Tests.DataList
                 Assert.Equal("OK", app.Line());
                 Assert.Equal(row, app.Read(0));
                 Assert.Equal(new DateTime(2023, 7, 4, 12, 0, 0), Sql("SELECT at FROM items WHERE id = 1")[0]);
+            }
+        }
+
+        /// <summary>
+        /// パイプの1回の読み込みに収まらない長い値も、後の列とともにそのまま読める
+        /// </summary>
+        [Fact]
+        public void LongValueReadsBackAsSet()
+        {
+            using (var app = Start())
+            {
+                Opened(app);
+                string[] row = { "3", new string('x', 300000), "2024/03/03 04:05:06", "3.5" };
+                Assert.Equal(row, app.SetData(2, row));
+                Assert.Equal("OK", app.Line());
+                Assert.Equal(row, app.Read(2));
+            }
+        }
+
+        /// <summary>
+        /// 空白を含むユーザー名でも wa_odbc32 は同じパイプに接続する
+        /// </summary>
+        [Fact]
+        public void ServesRowsForUserNameWithSpace()
+        {
+            using (var app = Start(user: "data list"))
+            {
+                Opened(app);
             }
         }
 

@@ -94,9 +94,9 @@ namespace DorbeTo.Tests.HostInstallers
             };
         }
 
-        private static int Run(string exe, string arguments = "")
+        private static int Run(string exe, string arguments = "", string workDir = null)
         {
-            return Programs.Run(exe, arguments, null, out _, out _);
+            return Programs.Run(exe, arguments, null, out _, out _, workDir);
         }
 
         private static object Value(RegistryKey hive, string path, string name = "")
@@ -156,10 +156,13 @@ namespace DorbeTo.Tests.HostInstallers
                 List(Json("WA7ChromeNativeMessagingHost.json"), "allowed_origins"));
         }
 
+        /// <summary>
+        /// セットアップのように別の作業フォルダから起動しても、ID リストはインストーラの横から読む
+        /// </summary>
         [Fact]
         public void ChromePolicyInstallWritesLocalMachineAndForcesTheExtension()
         {
-            Assert.Equal(0, Run(Chrome, "/policyinstall"));
+            Assert.Equal(0, Run(Chrome, "/policyinstall", Path.GetTempPath()));
             string manifest = Programs.BinDir + "\\WA7ChromeNativeMessagingHost.json";
             Assert.Equal(manifest, Value(LM, ChromeHost));
             Assert.Equal(manifest, Value(LM, EdgeHost));
@@ -188,10 +191,13 @@ namespace DorbeTo.Tests.HostInstallers
             Assert.Equal(new[] { FirefoxId }, List(Json("WA7FirefoxNativeMessagingHost.json"), "allowed_extensions"));
         }
 
+        /// <summary>
+        /// 別の作業フォルダから起動しても、ファイル名リストはインストーラの横から読む
+        /// </summary>
         [Fact]
         public void FirefoxPolicyInstallForcesTheExtensionFile()
         {
-            Assert.Equal(0, Run(Firefox, "/policyinstall"));
+            Assert.Equal(0, Run(Firefox, "/policyinstall", Path.GetTempPath()));
             Assert.Equal(Programs.BinDir + "\\WA7FirefoxNativeMessagingHost.json", Value(LM, FirefoxHost));
             Assert.Equal("force_installed", Value(LM, FirefoxSettings + FirefoxId, "installation_mode"));
             string file = Path.Combine(Path.GetDirectoryName(Programs.BinDir), (string)FirefoxList["FirefoxFilenameInstall"]);

@@ -24,15 +24,19 @@ namespace DorbeTo.Tests.NativeMessaging
         private NamedPipeClientStream wa2a;
 
         /// <summary>
-        /// browser: chrome.exe / msedge.exe(その名の sh が mono でホストを起動して待つ)、firefox
+        /// browser: chrome.exe / msedge.exe(その名の sh が mono でホストを起動して待つ)、firefox。
+        /// appListening: false ならアプリは a2wa を待ち受けない
         /// </summary>
-        internal HostSession(string browser)
+        internal HostSession(string browser, bool appListening = true)
         {
             string kind = browser == "chrome.exe" ? "Chrome" : browser == "msedge.exe" ? "Edge" : "Firefox";
             string pipeName = "DorbeTo" + kind + "MessagePipe_{0}_" + Environment.UserName;
             wa2aName = string.Format(pipeName, "wa2a");
-            a2wa = new NamedPipeServerStream(string.Format(pipeName, "a2wa"), PipeDirection.InOut);
-            a2waConnected = a2wa.WaitForConnectionAsync();
+            if (appListening)
+            {
+                a2wa = new NamedPipeServerStream(string.Format(pipeName, "a2wa"), PipeDirection.InOut);
+                a2waConnected = a2wa.WaitForConnectionAsync();
+            }
             if (kind == "Firefox")
             {
                 Process = Programs.Start("FirefoxNativeMessagingHost.exe");
@@ -91,6 +95,15 @@ namespace DorbeTo.Tests.NativeMessaging
             byte[] message = BigEndian((uint)body.Length).Concat(BigEndian(command)).Concat(body).ToArray();
             wa2a.Write(message, 0, message.Length);
             wa2a.Flush();
+        }
+
+        /// <summary>
+        /// アプリが wa2a を切断する(次の AppSend で接続し直す)
+        /// </summary>
+        internal void AppDisconnect()
+        {
+            wa2a.Dispose();
+            wa2a = null;
         }
 
         /// <summary>
@@ -158,7 +171,7 @@ namespace DorbeTo.Tests.NativeMessaging
             }
             Process.Dispose();
             wa2a?.Dispose();
-            a2wa.Dispose();
+            a2wa?.Dispose();
             if (browserDir != null)
             {
                 Directory.Delete(browserDir, true);

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -104,6 +105,44 @@ namespace DorbeTo.Tests.NativeMessaging
                 Assert.Equal("stop_record", Parse(host.Receive())["command"]);
                 Assert.Equal("", host.AppReceive(out command));
                 Assert.Equal(Quit, command);
+
+                // 終了通知の後のメッセージも区切りどおりに届く
+                host.Send("{\"command\":\"detect_action\",\"operation\":\"activate_tab\",\"pagetitle\":\"別のページ\",\"url\":\"http://other.test/\"}");
+                Assert.Equal("activate_tab", Parse(host.AppReceive(out command))["operation"]);
+                Assert.Equal(DetectAction, command);
+            }
+        }
+
+        /// <summary>
+        /// アプリが wa2a を切断しても、ホストは次の接続を受け付ける
+        /// </summary>
+        [Theory, InlineData("chrome.exe"), InlineData("firefox")]
+        public void AppReconnects(string browser)
+        {
+            using (var host = Recording(browser))
+            {
+                host.AppDisconnect();
+                // Mono では、ホストが前の待ち受けを閉じる前の接続は失われるので、間を置いて接続し直す
+                Thread.Sleep(1000);
+                host.AppSend(StartRecord, Title);
+                Assert.Equal("start_record", Parse(host.Receive())["command"]);
+            }
+        }
+
+        /// <summary>
+        /// アプリが待ち受けていない間もブラウザからのメッセージを読み続け、長さ0で終わる
+        /// </summary>
+        [Theory, InlineData("chrome.exe"), InlineData("firefox")]
+        public void HostEndsWhileAppIsNotListening(string browser)
+        {
+            using (var host = new HostSession(browser, appListening: false))
+            {
+                host.Send("{\"browserOperation\":\"1\"}");
+                // 送信スレッドがアプリへの接続を待ち始めてから次を送る
+                Thread.Sleep(1000);
+                host.Send("{\"browserOperation\":\"2\"}");
+                host.Send("");
+                Assert.True(host.Process.WaitForExit(20000));
             }
         }
 

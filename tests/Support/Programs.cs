@@ -18,9 +18,9 @@ namespace DorbeTo.Tests
             AppDomain.CurrentDomain.BaseDirectory, "..", "..", "bin"));
 
         /// <summary>
-        /// 標準入出力をリダイレクトしてプログラムを起動する。
+        /// 標準入出力をリダイレクトしてプログラムを起動する。user があれば利用者名(USER)をそれにする。
         /// </summary>
-        internal static Process Start(string exe, string arguments = "", string workDir = null)
+        internal static Process Start(string exe, string arguments = "", string workDir = null, string user = null)
         {
             var info = new ProcessStartInfo("mono", "--debug \"" + Path.Combine(BinDir, exe) + "\" " + arguments)
             {
@@ -30,15 +30,19 @@ namespace DorbeTo.Tests
                 RedirectStandardError = true,
                 WorkingDirectory = workDir ?? BinDir,
             };
+            if (user != null)
+            {
+                info.EnvironmentVariables["USER"] = user;
+            }
             return Process.Start(info);
         }
 
         /// <summary>
         /// 標準入力に stdin を書いて閉じ、終了を待って終了コードを返す(60秒で終わらなければ失敗)。
         /// </summary>
-        internal static int Run(string exe, string arguments, byte[] stdin, out byte[] stdout, out string stderr)
+        internal static int Run(string exe, string arguments, byte[] stdin, out byte[] stdout, out string stderr, string workDir = null)
         {
-            using (var process = Start(exe, arguments))
+            using (var process = Start(exe, arguments, workDir))
             {
                 try
                 {

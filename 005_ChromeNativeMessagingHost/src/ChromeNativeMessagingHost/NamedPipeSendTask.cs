@@ -56,13 +56,20 @@ namespace ChromeNativeMessagingHost
                     {
                         // メッセージがキューにはいるまでは実行しない
                         notifyEvent.WaitOne();
-                        lock (locker)
+                        // 送信するキューがある場合は送信する
+                        while (true)
                         {
-                            // 送信するキューがある場合は送信する
-                            while (messageQueue.Count > 0)
+                            // 送信中もキューに追加できるよう、ロックは取り出す間だけにする
+                            String message;
+                            lock (locker)
                             {
-                                NamedPipeUtil.sendMessage(messageQueue.Dequeue());
+                                if (messageQueue.Count == 0)
+                                {
+                                    break;
+                                }
+                                message = messageQueue.Dequeue();
                             }
+                            NamedPipeUtil.sendMessage(message);
                         }
                     }
                     catch (Exception) { }

@@ -35,30 +35,37 @@ namespace ChromeNativeMessagingHost
                 using (var pipeStream = new NamedPipeServerStream(pipeName, PipeDirection.InOut))
                 {
                     pipeStream.WaitForConnection();
-                    while (true)
+                    try
                     {
-                        using (var ms = new MemoryStream())
+                        while (true)
                         {
-                            // ネイティブメッセージのヘッダー部分(4byte)
-                            // ※不可逆変換に注意(NG: BitConverter.ToInt32(stdin,0) )
-                            ms.Write(readPipe(pipeStream, 4), 0, 4);
-
-                            int headerLength = LE2BEint(BitConverter.ToInt32(ms.ToArray(), 0));
-
-                            ms.Write(readPipe(pipeStream, 4), 0, 4);
-                            ms.Write(readPipe(pipeStream, headerLength), 0, headerLength);
-
-                            int command = LE2BEint(BitConverter.ToInt32(ms.ToArray(), 4));
-                            ms.Flush();
-
-                            doProcess(ms.ToArray());
-
-                            if (command == NamedPipeMessageFactory.STOP_RECORD ||
-                                command == NamedPipeMessageFactory.BROWSER_OPERATION)
+                            using (var ms = new MemoryStream())
                             {
-                                break;
+                                // ネイティブメッセージのヘッダー部分(4byte)
+                                // ※不可逆変換に注意(NG: BitConverter.ToInt32(stdin,0) )
+                                ms.Write(readPipe(pipeStream, 4), 0, 4);
+
+                                int headerLength = LE2BEint(BitConverter.ToInt32(ms.ToArray(), 0));
+
+                                ms.Write(readPipe(pipeStream, 4), 0, 4);
+                                ms.Write(readPipe(pipeStream, headerLength), 0, headerLength);
+
+                                int command = LE2BEint(BitConverter.ToInt32(ms.ToArray(), 4));
+                                ms.Flush();
+
+                                doProcess(ms.ToArray());
+
+                                if (command == NamedPipeMessageFactory.STOP_RECORD ||
+                                    command == NamedPipeMessageFactory.BROWSER_OPERATION)
+                                {
+                                    break;
+                                }
                             }
                         }
+                    }
+                    catch (EndOfStreamException)
+                    {
+                        // 接続が切断された場合は再度待ち受ける
                     }
                 }
             }
@@ -79,6 +86,10 @@ namespace ChromeNativeMessagingHost
             while (totalRead < len)
             {
                 var read = pipeStream.Read(buffer, totalRead, buffer.Length - totalRead);
+                if (read <= 0)
+                {
+                    throw new EndOfStreamException();
+                }
 
                 totalRead += read;
             }

@@ -105,7 +105,7 @@ namespace ChromeNativeMessagingHost
             var sizebyte = BitConverter.GetBytes((uint)payloadsize).Reverse().ToArray();
             var commandbyte = BitConverter.GetBytes(command).Reverse().ToArray();
 
-            var headerValue = new byte[4 + 4 + 1];
+            var headerValue = new byte[4 + 4];
             Array.Copy(sizebyte, 0, headerValue, 0, 4);
             Array.Copy(commandbyte, 0, headerValue, 4, 4);
 

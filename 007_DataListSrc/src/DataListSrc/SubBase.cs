@@ -51,7 +51,7 @@ namespace DataList {
                 try {
                     this.Client = new TcpClient(ChildProcessConst.ListenIPv6, port);
                 } catch (Exception) {
-                    return;
+                    throw;
                 }
             }
             this.NetworkStream = Client.GetStream();

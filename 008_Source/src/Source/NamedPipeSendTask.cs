@@ -33,12 +33,19 @@ namespace FirefoxNativeMessagingHost
                     try
                     {
                         notifyEvent.WaitOne();
-                        lock (locker)
+                        while (true)
                         {
-                            while (messageQueue.Count > 0)
+                            // 送信中もキューに追加できるよう、ロックは取り出す間だけにする
+                            string message;
+                            lock (locker)
                             {
-                                NamedPipeUtil.sendMessage(messageQueue.Dequeue());
+                                if (messageQueue.Count == 0)
+                                {
+                                    break;
+                                }
+                                message = messageQueue.Dequeue();
                             }
+                            NamedPipeUtil.sendMessage(message);
                         }
                     }
                     catch (Exception)

@@ -70,7 +70,7 @@ namespace FirefoxNativeMessagingHost
 
             var lengthBytes = BitConverter.GetBytes(((UInt32)byteCount)).Reverse().ToArray();
             var commandBytes = BitConverter.GetBytes(commandId).Reverse().ToArray();
-            var bytes = new byte[9];
+            var bytes = new byte[8];
             Array.Copy(lengthBytes, 0, bytes, 0, 4);
             Array.Copy(commandBytes, 0, bytes, 4, 4);
             try

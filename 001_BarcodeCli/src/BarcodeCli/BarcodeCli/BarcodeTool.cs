@@ -244,10 +244,8 @@ namespace BarcodeCli
         /// <returns></returns>
         private static Bitmap ToBitmap(byte[] buffer)
         {
-            using (MemoryStream memoryStream = new MemoryStream(buffer))
-            {
-                return new Bitmap(memoryStream);
-            }
+            // Bitmap は使い終わるまで元のストリームを読むので、ストリームは閉じない
+            return new Bitmap(new MemoryStream(buffer));
         }
 
         /// <summary>

@@ -25,7 +25,7 @@ namespace ChromeNativeMessagingHost.Installer
             public string EdgeIDInstall { get; set; }
             public static ExtenstionIdList Deserialize()
             {
-                string json = File.ReadAllText(Program.EXTENSIONIDLISTJSON);
+                string json = File.ReadAllText(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), Program.EXTENSIONIDLISTJSON));
                 using (MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(json)))
                 {
                     return (ExtenstionIdList)new DataContractJsonSerializer(typeof(ExtenstionIdList)).ReadObject(ms);

@@ -44,10 +44,11 @@ namespace Exporting {
             //点originを、ベクトル基底の原点として再定義 
             var s = origin.Subtract(first);
             var t = origin.Subtract(second);
-            double r = Math.Acos(
+            //丸め誤差で±1を超えた余弦は±1に収める
+            double r = Math.Acos(Math.Max(-1.0, Math.Min(1.0,
                         s.Dot(t)
                         / (s.Length() * t.Length())
-                ) * 180.0 / Math.PI;
+                ))) * 180.0 / Math.PI;
             //符号判定 
             if (s.Cross(t) > 0) {
                 return r;

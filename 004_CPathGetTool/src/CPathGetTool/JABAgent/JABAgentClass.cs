@@ -22,7 +22,7 @@ namespace JPathCapture
 			string result = string.Empty;
 
 			// ウィンドウハンドル取得
-			tHandle = GenericClass.NativeMethods.WindowFromPoint(x, y);
+			tHandle = GenericClass.NativeMethods.WindowFromPoint(new System.Drawing.Point(x, y));
 
 			if (tHandle == IntPtr.Zero)
 			{

@@ -27,7 +27,7 @@ namespace JPathCapture
             public static extern int SetSystemCursor(IntPtr hcur, uint id);
 
             [DllImport("user32", CallingConvention = CallingConvention.StdCall)]
-            public static extern IntPtr WindowFromPoint(int x, int y);
+            public static extern IntPtr WindowFromPoint(System.Drawing.Point point);
 
             [DllImport("user32.dll")]
             public static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint lpdwProcessId);

@@ -14,7 +14,7 @@ namespace JPathCapture
         public static string DisplayIdentificationInformationAt(int x, int y, bool bJPathFormat = true)
         {
             string name = string.Empty;
-            IntPtr ptrTarget = NativeMethods.WindowFromPoint(x, y);
+            IntPtr ptrTarget = NativeMethods.WindowFromPoint(new System.Drawing.Point(x, y));
             if (ptrTarget != IntPtr.Zero)
             {
                 TargetWnd = ptrTarget;

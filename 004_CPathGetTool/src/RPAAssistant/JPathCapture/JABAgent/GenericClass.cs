@@ -101,11 +101,10 @@ namespace JPathCapture
 			/// <summary>
 			/// スクリーン座標の指定をウィンドウのハンドルを取得します。
 			/// </summary>
-			/// <param name="x">スクリーン ウィンドウ下の座標取得しようとするの X</param>
-			/// <param name="y">画面上のウィンドウ下の座標取得しようとするの Y</param>
+			/// <param name="point">ウィンドウを取得しようとする画面上の座標 (POINT 構造体として値渡し)</param>
 			/// <returns>指定されたウィンドウハンドル</returns>
 			[DllImport("user32.dll", CallingConvention = CallingConvention.StdCall)]
-			public static extern IntPtr WindowFromPoint(int x, int y);
+			public static extern IntPtr WindowFromPoint(System.Drawing.Point point);
 
 			/// <summary>
 			/// ウィンドウを作成したスレッドの識別子およびウィンドウを作成したプロセスの識別子を取得します。

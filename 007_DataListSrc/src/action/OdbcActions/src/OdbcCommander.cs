@@ -38,7 +38,8 @@ namespace DataList.Odbc
                 var i = new ProcessStartInfo
                 {
                     FileName = ExePath,
-                    Arguments = pipePath,
+                    // ユーザー名に空白があっても一つの引数として渡す
+                    Arguments = "\"" + pipePath + "\"",
                     UseShellExecute = false
                 };
                 process = Process.Start(i);
@@ -235,8 +236,7 @@ namespace DataList.Odbc
         private string ReadString()
         {
             int len = ReadInt();
-            byte[] buf = new byte[len];
-            pipe.Read(buf, 0, len);
+            byte[] buf = ReadBytes(len);
             return Encoding.GetString(buf);
         }
 
@@ -262,8 +262,7 @@ namespace DataList.Odbc
 
         private int ReadInt()
         {
-            byte[] buf = new byte[4];
-            pipe.Read(buf, 0, 4);
+            byte[] buf = ReadBytes(4);
 
             int output = BitConverter.ToInt32(buf, 0);
             if (!IsLittleEndian)
@@ -271,6 +270,22 @@ namespace DataList.Odbc
                 return output;
             }
             return IPAddress.NetworkToHostOrder(output);
+        }
+
+        /// <summary>
+        /// 指定バイト数を読み切る(パイプは1回の読み込みで一部しか返さないことがある)
+        /// </summary>
+        private byte[] ReadBytes(int len)
+        {
+            byte[] buf = new byte[len];
+            for (int read = 0, n; read < len; read += n)
+            {
+                if ((n = pipe.Read(buf, read, len - read)) == 0)
+                {
+                    throw new EndOfStreamException();
+                }
+            }
+            return buf;
         }
 
         private void WriteInt(int target)

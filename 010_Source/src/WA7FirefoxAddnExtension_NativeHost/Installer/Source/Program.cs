@@ -271,8 +271,8 @@ namespace FirefoxNativeMessagingHost.Installer
 
             public static ExtenstionFilenameList Deserialize()
             {
-                //文字列を読み取る
-                var jsonString = File.ReadAllText(EXTENSIONFILENAMELISTJSON);
+                //インストーラと同じフォルダのファイルから文字列を読み取る
+                var jsonString = File.ReadAllText(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), EXTENSIONFILENAMELISTJSON));
 
                 //Jsonシリアライズ
                 using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(jsonString)))
