@@ -1,6 +1,6 @@
 /*
  * System.Management(WMI)の代替(stand-in)。
- * Mono では WMI の照会が実装されていないため、005/008 が呼ぶメンバーだけを持ち、
+ * Mono では WMI の照会が実装されていないため、ChromeNativeMessagingHost と FirefoxNativeMessagingHost が呼ぶメンバーだけを持ち、
  * "SELECT <キー> FROM Win32_Process WHERE ProcessId=<n>" を Linux の /proc から答える。
  */
 using System;

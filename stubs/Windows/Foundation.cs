@@ -1,4 +1,4 @@
-// 代替: Windows ランタイムの Windows.Foundation.Rect (003_sample の OcrPipeline が使う分のみ)
+// 代替: Windows ランタイムの Windows.Foundation.Rect (ImageExporter の OcrPipeline が使う分のみ)
 using System;
 
 namespace Windows.Foundation {

@@ -1,4 +1,4 @@
-// 代替: Windows ランタイムの Windows.Globalization.Language (003_sample の OcrPipeline が使う分のみ)
+// 代替: Windows ランタイムの Windows.Globalization.Language (ImageExporter の OcrPipeline が使う分のみ)
 using System;
 using System.Text.RegularExpressions;
 

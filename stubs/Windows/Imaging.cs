@@ -1,4 +1,4 @@
-// 代替: Windows ランタイムの Windows.Graphics.Imaging (003_sample の OcrPipeline が使う分のみ)。画像は System.Drawing で読む
+// 代替: Windows ランタイムの Windows.Graphics.Imaging (ImageExporter の OcrPipeline が使う分のみ)。画像は System.Drawing で読む
 using System.Drawing;
 using System.IO;
 using System.Threading.Tasks;

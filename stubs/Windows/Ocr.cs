@@ -1,4 +1,4 @@
-// 代替: Windows ランタイムの Windows.Media.Ocr (003_sample の OcrPipeline が使う分のみ)。
+// 代替: Windows ランタイムの Windows.Media.Ocr (ImageExporter の OcrPipeline が使う分のみ)。
 // 認識は Debian の tesseract-ocr (`tesseract 画像 stdout -l 言語 tsv`) に渡す。
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// 代替: Windows ランタイムの Windows.Storage.Streams (003_sample の OcrPipeline が使う分のみ)
+// 代替: Windows ランタイムの Windows.Storage.Streams (ImageExporter の OcrPipeline が使う分のみ)
 using System;
 using System.IO;
 using System.Threading.Tasks;

@@ -10,7 +10,7 @@ using Xunit;
 namespace DorbeTo.Tests.HostInstallers
 {
     /// <summary>
-    /// 拡張ホストのインストーラ(002 Chrome/Edge、010 Firefox)を、利用者と同じく出力フォルダを作業フォルダにして実行し、
+    /// 拡張ホストのインストーラ(Chrome/Edge、Firefox)を、利用者と同じく出力フォルダを作業フォルダにして実行し、
     /// 結果をレジストリで確かめる。触るキーは試験の前に保存して消し、試験の後で元に戻す。
     /// </summary>
     public class HostInstallerTests : IDisposable

@@ -6,7 +6,7 @@ using Xunit;
 namespace DorbeTo.Tests.NativeMessaging
 {
     /// <summary>
-    /// ネイティブメッセージングホスト(005 Chrome/Edge、008 Firefox)を、ブラウザが起動するとおりに起動し、
+    /// ネイティブメッセージングホスト(Chrome/Edge、Firefox)を、ブラウザが起動するとおりに起動し、
     /// ブラウザとアプリの間の中継を確かめる。
     /// </summary>
     public class NativeMessagingHostTests
