@@ -25,7 +25,7 @@ namespace ChromeNativeMessagingHost.Installer
             public string EdgeIDInstall { get; set; }
             public static ExtenstionIdList Deserialize()
             {
-                string json = File.ReadAllText(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), Program.EXTENSIONIDLISTJSON));
+                string json = File.ReadAllText(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), EXTENSIONIDLISTJSON));
                 using (MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(json)))
                 {
                     return (ExtenstionIdList)new DataContractJsonSerializer(typeof(ExtenstionIdList)).ReadObject(ms);
@@ -55,26 +55,26 @@ namespace ChromeNativeMessagingHost.Installer
         private static int Main(string[] args)
         {
             int retCode = 0;
-            Program.ActionType actionType = Program.ActionType.Install;
-            Program.BrowserType browserType = Program.BrowserType.All;
+            ActionType actionType = ActionType.Install;
+            BrowserType browserType = BrowserType.All;
             foreach (string arg in args)
             {
                 switch (arg)
                 {
                     case "/install":
-                        actionType = Program.ActionType.Install;
+                        actionType = ActionType.Install;
                         break;
                     case "/policyinstall":
-                        actionType = Program.ActionType.PolicyInstall;
+                        actionType = ActionType.PolicyInstall;
                         break;
                     case "/uninstall":
-                        actionType = Program.ActionType.Uninstall;
+                        actionType = ActionType.Uninstall;
                         break;
                     case "/chrome":
-                        browserType = Program.BrowserType.Chrome;
+                        browserType = BrowserType.Chrome;
                         break;
                     case "/edge":
-                        browserType = Program.BrowserType.Edge;
+                        browserType = BrowserType.Edge;
                         break;
                     default:
                         retCode = 2;
@@ -83,11 +83,11 @@ namespace ChromeNativeMessagingHost.Installer
             }
             if (retCode == 0)
             {
-                if (actionType == Program.ActionType.Install)
+                if (actionType == ActionType.Install)
                 {
                     retCode = DoInstall(browserType, actionType) ? 0 : 1;
                 }
-                else if (actionType == Program.ActionType.PolicyInstall)
+                else if (actionType == ActionType.PolicyInstall)
                 {
                     retCode = DoInstall(browserType, actionType) ? 0 : 1;
                 }
@@ -99,26 +99,26 @@ namespace ChromeNativeMessagingHost.Installer
 
             return retCode;
         }
-        private static bool DoInstall(Program.BrowserType browserType, Program.ActionType actionType)
+        private static bool DoInstall(BrowserType browserType, ActionType actionType)
         {
             string jsonPath = Directory.GetParent(Assembly.GetExecutingAssembly().Location) + "\\WA7ChromeNativeMessagingHost.json";
 
             bool success = true;
-            if (browserType == Program.BrowserType.All || browserType == Program.BrowserType.Chrome)
+            if (browserType == BrowserType.All || browserType == BrowserType.Chrome)
             {
-                bool chromeSuccess = UpdateRegistry(Program.REG_KEY_FOR_CHROME, jsonPath, actionType);
+                bool chromeSuccess = UpdateRegistry(REG_KEY_FOR_CHROME, jsonPath, actionType);
                 success &= chromeSuccess;
                 //レジストリ登録成功かつ管理者権限があり、強制インストールの場合
-                if (chromeSuccess && IsAdministrator() && actionType == Program.ActionType.PolicyInstall)
+                if (chromeSuccess && IsAdministrator() && actionType == ActionType.PolicyInstall)
                 {
-                    Program.ExtenstionIdList extenstionIdList = null;
+                    ExtenstionIdList extenstionIdList = null;
                     try
                     {
-                        extenstionIdList = Program.ExtenstionIdList.Deserialize();
+                        extenstionIdList = ExtenstionIdList.Deserialize();
                         //古いIDの拡張機能を削除
-                        chromeSuccess &= DeleteValueForRegistry(Program.REG_KEY_FOR_CHROME_POLICY, extenstionIdList.ChromeIDListUninstall);
+                        chromeSuccess &= DeleteValueForRegistry(REG_KEY_FOR_CHROME_POLICY, extenstionIdList.ChromeIDListUninstall);
 
-                        if (chromeSuccess) chromeSuccess &= AddMinValueForRegistry(Program.REG_KEY_FOR_CHROME_POLICY, extenstionIdList.ChromeIDInstall);
+                        if (chromeSuccess) chromeSuccess &= AddMinValueForRegistry(REG_KEY_FOR_CHROME_POLICY, extenstionIdList.ChromeIDInstall);
 
                     }
                     catch
@@ -130,12 +130,12 @@ namespace ChromeNativeMessagingHost.Installer
                         success &= chromeSuccess;
                         if (!chromeSuccess)
                         {
-                            try { DeleteRegistry(Program.REG_KEY_FOR_CHROME); } catch { }
+                            try { DeleteRegistry(REG_KEY_FOR_CHROME); } catch { }
                             try
                             {
                                 if (extenstionIdList != null)
                                 {
-                                    DeleteValueForRegistry(Program.REG_KEY_FOR_CHROME_POLICY, new string[] { extenstionIdList.ChromeIDInstall });
+                                    DeleteValueForRegistry(REG_KEY_FOR_CHROME_POLICY, new string[] { extenstionIdList.ChromeIDInstall });
                                 }
                             }
                             catch { }
@@ -143,21 +143,21 @@ namespace ChromeNativeMessagingHost.Installer
                     }
                 }
             }
-            if (browserType == Program.BrowserType.All || browserType == Program.BrowserType.Edge)
+            if (browserType == BrowserType.All || browserType == BrowserType.Edge)
             {
-                bool edgeSuccess = UpdateRegistry(Program.REG_KEY_FOR_EDGE, jsonPath, actionType);
+                bool edgeSuccess = UpdateRegistry(REG_KEY_FOR_EDGE, jsonPath, actionType);
                 success &= edgeSuccess;
                 //レジストリ登録成功かつ管理者権限があり、強制インストールの場合
-                if (edgeSuccess && IsAdministrator() && actionType == Program.ActionType.PolicyInstall)
+                if (edgeSuccess && IsAdministrator() && actionType == ActionType.PolicyInstall)
                 {
-                    Program.ExtenstionIdList extenstionIdList = null;
+                    ExtenstionIdList extenstionIdList = null;
                     try
                     {
-                        extenstionIdList = Program.ExtenstionIdList.Deserialize();
+                        extenstionIdList = ExtenstionIdList.Deserialize();
                         //古いIDの拡張機能があったら削除
-                        edgeSuccess &= DeleteValueForRegistry(Program.REG_KEY_FOR_EDGE_POLICY, extenstionIdList.EdgeIDListUninstall);
+                        edgeSuccess &= DeleteValueForRegistry(REG_KEY_FOR_EDGE_POLICY, extenstionIdList.EdgeIDListUninstall);
 
-                        if (edgeSuccess) edgeSuccess &= AddMinValueForRegistry(Program.REG_KEY_FOR_EDGE_POLICY, extenstionIdList.EdgeIDInstall);
+                        if (edgeSuccess) edgeSuccess &= AddMinValueForRegistry(REG_KEY_FOR_EDGE_POLICY, extenstionIdList.EdgeIDInstall);
                     }
                     catch
                     {
@@ -168,12 +168,12 @@ namespace ChromeNativeMessagingHost.Installer
                         success &= edgeSuccess;
                         if (!edgeSuccess)
                         {
-                            try { DeleteRegistry(Program.REG_KEY_FOR_EDGE); } catch { }
+                            try { DeleteRegistry(REG_KEY_FOR_EDGE); } catch { }
                             try
                             {
                                 if (extenstionIdList != null)
                                 {
-                                    DeleteValueForRegistry(Program.REG_KEY_FOR_EDGE_POLICY, new string[] { extenstionIdList.EdgeIDInstall });
+                                    DeleteValueForRegistry(REG_KEY_FOR_EDGE_POLICY, new string[] { extenstionIdList.EdgeIDInstall });
                                 }
                             }
                             catch { }
@@ -184,20 +184,20 @@ namespace ChromeNativeMessagingHost.Installer
             return success;
         }
 
-        private static bool DoUninstall(Program.BrowserType browserType)
+        private static bool DoUninstall(BrowserType browserType)
         {
             bool success = true;
-            if (browserType == Program.BrowserType.All || browserType == Program.BrowserType.Chrome)
+            if (browserType == BrowserType.All || browserType == BrowserType.Chrome)
             {
                 try
                 {
-                    success &= DeleteRegistry(Program.REG_KEY_FOR_CHROME);
+                    success &= DeleteRegistry(REG_KEY_FOR_CHROME);
                     //管理者権限がある場合
 
                     if (IsAdministrator() == true)
                     {
-                        var extenstionIdList = Program.ExtenstionIdList.Deserialize();
-                        success &= DeleteValueForRegistry(Program.REG_KEY_FOR_CHROME_POLICY, extenstionIdList.ChromeIDListUninstall);
+                        var extenstionIdList = ExtenstionIdList.Deserialize();
+                        success &= DeleteValueForRegistry(REG_KEY_FOR_CHROME_POLICY, extenstionIdList.ChromeIDListUninstall);
                     }
                 }
                 catch
@@ -206,16 +206,16 @@ namespace ChromeNativeMessagingHost.Installer
                 }
 
             }
-            if (browserType == Program.BrowserType.All || browserType == Program.BrowserType.Edge)
+            if (browserType == BrowserType.All || browserType == BrowserType.Edge)
             {
                 try
                 {
-                    success &= DeleteRegistry(Program.REG_KEY_FOR_EDGE);
+                    success &= DeleteRegistry(REG_KEY_FOR_EDGE);
                     //管理者権限がある場合
                     if (IsAdministrator() == true)
                     {
-                        var extenstionIdList = Program.ExtenstionIdList.Deserialize();
-                        success &= DeleteValueForRegistry(Program.REG_KEY_FOR_EDGE_POLICY, extenstionIdList.EdgeIDListUninstall);
+                        var extenstionIdList = ExtenstionIdList.Deserialize();
+                        success &= DeleteValueForRegistry(REG_KEY_FOR_EDGE_POLICY, extenstionIdList.EdgeIDListUninstall);
                     }
                 }
                 catch
@@ -227,13 +227,13 @@ namespace ChromeNativeMessagingHost.Installer
             return success;
         }
 
-        private static bool UpdateRegistry(string subkey, string value, Program.ActionType actionType)
+        private static bool UpdateRegistry(string subkey, string value, ActionType actionType)
         {
             bool success = false;
             try
             {
                 //管理者権限があり、強制インストールの場合
-                if (IsAdministrator() == true && actionType == Program.ActionType.PolicyInstall)
+                if (IsAdministrator() == true && actionType == ActionType.PolicyInstall)
                 {
                     using (RegistryKey regKey = Registry.LocalMachine.CreateSubKey(subkey))
                     {
@@ -266,7 +266,6 @@ namespace ChromeNativeMessagingHost.Installer
                     if (regKey != null)
                     {
                         regKey.DeleteSubKeyTree(string.Empty);
-                        success = success;
                     }
                 }
             }
@@ -284,8 +283,7 @@ namespace ChromeNativeMessagingHost.Installer
                         if (regKey != null)
                         {
                             regKey.DeleteSubKeyTree(string.Empty);
-                            success = success;
-                        }
+                            }
                     }
                 }
             }

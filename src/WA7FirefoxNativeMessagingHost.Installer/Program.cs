@@ -178,8 +178,8 @@ namespace FirefoxNativeMessagingHost.Installer
             bool ret = true;
 
             //ポリシーによるインストール一覧、ロック一覧は確実に消しておく
-            ret &= DeleteValueForRegistry(Program.REG_KEY_FOR_FIREFOX_POLICY, data.FirefoxFilenameListUninstall);
-            ret &= DeleteValueForRegistry(Program.REG_KEY_FOR_FIREFOX_POLICY_LOCKED, data.FirefoxIDListUnlocked);
+            ret &= DeleteValueForRegistry(REG_KEY_FOR_FIREFOX_POLICY, data.FirefoxFilenameListUninstall);
+            ret &= DeleteValueForRegistry(REG_KEY_FOR_FIREFOX_POLICY_LOCKED, data.FirefoxIDListUnlocked);
 
             //前回-今回インストールまで使っていた拡張の設定を削除する
             foreach (string lastID in data.FirefoxIDListUnlocked)
