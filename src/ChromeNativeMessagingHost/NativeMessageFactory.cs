@@ -9,16 +9,11 @@ namespace ChromeNativeMessagingHost
 {
     public static class NativeMessageFactory
     {
-        // 0x00010000
-        private const uint START_RECORD_ID = 65536;
-        // 0x00020000
-        private const uint STOP_RECORD_ID = 131072;
-        // 0x00030000
-        private const uint START_GET_VALUE = 196608;
-        // 0x00040000
-        private const uint CANCEL_GET_VALUE = 262144;
-        // 0x00050000
-        private const uint OPERATE_BROWSER = 327680;
+        private const uint START_RECORD_ID = NamedPipeMessageFactory.START_RECORD;
+        private const uint STOP_RECORD_ID = NamedPipeMessageFactory.STOP_RECORD;
+        private const uint START_GET_VALUE = NamedPipeMessageFactory.START_GET_VALUE;
+        private const uint CANCEL_GET_VALUE = NamedPipeMessageFactory.CANCEL_GET_VALUE;
+        private const uint OPERATE_BROWSER = NamedPipeMessageFactory.BROWSER_OPERATION;
 
         /**
          * dllから連携された通知を解析しJSON形式のデータを作成する

@@ -95,7 +95,7 @@ namespace ChromeNativeMessagingHost
             {
                 ProcessId = pid;
                 ParentId = (int)((uint)info["ParentProcessId"]);
-                Name = (string)(info["Name"] as string);
+                Name = info["Name"] as string;
                 CreationDate = creationDate;
                 IsValid = true;
             }

@@ -66,7 +66,7 @@ namespace FirefoxNativeMessagingHost
 
             BinaryWriter writer = new BinaryWriter(stream, Encoding.UTF8);
             var byteCount = 0;
-            var commandId = (uint)9;
+            var commandId = NamedPipeMessageFactory.STOPPED_RECORD;
 
             var lengthBytes = BitConverter.GetBytes(((UInt32)byteCount)).Reverse().ToArray();
             var commandBytes = BitConverter.GetBytes(commandId).Reverse().ToArray();

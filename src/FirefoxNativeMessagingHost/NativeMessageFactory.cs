@@ -6,11 +6,11 @@ namespace FirefoxNativeMessagingHost
 
     public class NativeMessageFactory
     {
-        private const UInt32 START_RECORD_ID = 0x00010000;
-        private const UInt32 STOP_RECORD_ID = 0x00020000;
-        private const UInt32 START_GET_VALUE = 0x00030000;
-        private const UInt32 CANCEL_GET_VALUE = 0x00040000;
-        private const UInt32 OPERATE_BROWSER = 0x00050000;
+        private const UInt32 START_RECORD_ID = NamedPipeMessageFactory.START_RECORD;
+        private const UInt32 STOP_RECORD_ID = NamedPipeMessageFactory.STOP_RECORD;
+        private const UInt32 START_GET_VALUE = NamedPipeMessageFactory.START_GET_VALUE;
+        private const UInt32 CANCEL_GET_VALUE = NamedPipeMessageFactory.CANCEL_GET_VALUE;
+        private const UInt32 OPERATE_BROWSER = NamedPipeMessageFactory.BROWSER_OPERATION;
 
         private NativeMessageFactory()
         {
