@@ -9,25 +9,25 @@ namespace Exporting
 {
     class ImageExporter
     {
-        public static string SourceName = null, Label = null, OutputPath = null;
-        public static bool HasOutputPath = false, Verbose = false;
+        public static string SourceName = null, LanguageTag = null, OutputPath = null;
+        public static bool HasOutputPath = false, PerLine = false;
         public static MemoryStream ImageStream;
         public static int ExitCode = 0;
 
         static int Main(string[] args)
         {
-            bool expectSource = false, expectOutput = false, expectLabel = false;
+            bool expectSource = false, expectOutput = false, expectLanguageTag = false;
             foreach (var arg in args)
             {
                 if (Resources.StringTable.GetString0().Equals(arg))
                 {
                     expectSource = false; expectOutput = false;
-                    expectLabel = true;
+                    expectLanguageTag = true;
                 }
                 else if (Resources.StringTable.GetString1().Equals(arg))
                 {
-                    expectSource = false; expectOutput = false; expectLabel = false;
-                    Verbose = true;
+                    expectSource = false; expectOutput = false; expectLanguageTag = false;
+                    PerLine = true;
                 }
                 else if (Resources.StringTable.GetString3().Equals(arg) || Resources.StringTable.GetString2().Equals(arg))
                 {
@@ -47,10 +47,10 @@ namespace Exporting
                         HasOutputPath = true;
                         expectOutput = false;
                     }
-                    if (expectLabel)
+                    if (expectLanguageTag)
                     {
-                        Label = arg;
-                        expectLabel = false;
+                        LanguageTag = arg;
+                        expectLanguageTag = false;
                     }
                 }
             }

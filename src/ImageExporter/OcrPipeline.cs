@@ -42,13 +42,13 @@ namespace Exporting {
                 var center = new Point2D(bitmap.PixelWidth / 2, bitmap.PixelHeight / 2);
                 var total = new List<WordResult>();
                 foreach (var line in ocr.Lines) {
-                    var temp = Rect.Empty;
+                    var lineRect = Rect.Empty;
                     foreach (var word in line.Words) {
-                        temp.Union(word.BoundingRect);
+                        lineRect.Union(word.BoundingRect);
                     }
 
-                    if (ImageExporter.Verbose) {
-                        total.Add(CreateWordResult(temp, center, line.Text, rad));
+                    if (ImageExporter.PerLine) {
+                        total.Add(CreateWordResult(lineRect, center, line.Text, rad));
                     } else {
                         foreach (var word in line.Words) {
                             total.Add(CreateWordResult(word.BoundingRect, center, word.Text, rad));
@@ -82,14 +82,14 @@ namespace Exporting {
             var ptCenter = new Point2D(x, y);
             var ptLeftTop = new Point2D(rect.X, rect.Y);
             if (rad != 0) {
-                var ptCenter3 = Point2D.Rotate(center, ptCenter, rad); // original center
-                var ptLeftTop3 = Point2D.Rotate(center, ptLeftTop, rad); // original left top
+                var originalCenter = Point2D.Rotate(center, ptCenter, rad);
+                var originalLeftTop = Point2D.Rotate(center, ptLeftTop, rad);
                 // 枠の左上を計算
-                double originLX = ptCenter3.X - rect.Width / 2;
-                double originLY = ptCenter3.Y - rect.Height / 2;
+                double originLX = originalCenter.X - rect.Width / 2;
+                double originLY = originalCenter.Y - rect.Height / 2;
                 // Cross積で回転角度を算出 
-                var angle2 = Point2D.AngleBetween(new Point2D(originLX, originLY), ptCenter3, ptLeftTop3);
-                return new WordResult() { Words = text, CenterX = (int)ptCenter3.X, CenterY = (int)ptCenter3.Y, Width = (int)rect.Width, Height = (int)rect.Height, Angle = angle2 };
+                var angle = Point2D.AngleBetween(new Point2D(originLX, originLY), originalCenter, originalLeftTop);
+                return new WordResult() { Words = text, CenterX = (int)originalCenter.X, CenterY = (int)originalCenter.Y, Width = (int)rect.Width, Height = (int)rect.Height, Angle = angle };
             } else {
                 return new WordResult() { Words = text, CenterX = (int)x, CenterY = (int)y, Width = (int)rect.Width, Height = (int)rect.Height, Angle = 0.0 };
             }
@@ -120,7 +120,7 @@ namespace Exporting {
             var result = new Task(() => dataWriter.WriteBytes(input.ToArray()));
             result.Start();
             await result;
-            var t1 = await dataWriter.StoreAsync();
+            await dataWriter.StoreAsync();
             await outstream.FlushAsync();
             return mstream;
         }
@@ -128,9 +128,9 @@ namespace Exporting {
         // Retrieves the OCR results
         public async Task<OcrResult> RecognizeAsync() {
             OcrEngine ocrEngine = null;
-            if (ImageExporter.Label != null) {
+            if (ImageExporter.LanguageTag != null) {
                 try {
-                    Language selectLang = new Language(ImageExporter.Label);
+                    Language selectLang = new Language(ImageExporter.LanguageTag);
                     if (OcrEngine.IsLanguageSupported(selectLang)) {
                         ocrEngine = OcrEngine.TryCreateFromLanguage(selectLang);
                     } else {
@@ -144,8 +144,7 @@ namespace Exporting {
             } else {
                 ocrEngine = OcrEngine.TryCreateFromUserProfileLanguages();
             }
-            OcrResult res = await ocrEngine.RecognizeAsync(bitmap);
-            return res;
+            return await ocrEngine.RecognizeAsync(bitmap);
         }
     }
 }
