@@ -119,7 +119,7 @@ namespace BarcodeCli
             byte[] body;
 
             // テキストの書込文字の末尾から余計なスペースを削除する。
-            string qrText = request.Body;
+            string text = request.Body;
             BarcodeFormat format = ZXing.BarcodeFormat.EAN_13;
             if (type == Messages.Text4())
             {
@@ -158,9 +158,9 @@ namespace BarcodeCli
 
             try
             {
-                Bitmap QR = writer.Write(qrText.TrimEnd());
+                Bitmap barcode = writer.Write(text.TrimEnd());
 
-                body = ToBytes(QR);
+                body = ToBytes(barcode);
 
                 stdio.WriteEncrypted(body);
             }
@@ -255,17 +255,17 @@ namespace BarcodeCli
         /// <returns></returns>
         private static byte[] ToBytes(Bitmap bmp)
         {
-            byte[] QR = null;
+            byte[] bytes = null;
             if (bmp != null)
             {
                 using (MemoryStream ms = new MemoryStream())
                 {
                     bmp.Save(ms, ImageFormat.Bmp);
-                    QR = ms.GetBuffer();
+                    bytes = ms.GetBuffer();
                 }
             }
 
-            return QR;
+            return bytes;
         }
     }
 

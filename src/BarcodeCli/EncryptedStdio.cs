@@ -129,12 +129,12 @@ namespace BarcodeCli
         /// <returns></returns>
         private byte[] Decrypt(byte[] buffer)
         {
-            var rm = new AesCryptoServiceProvider();
-            rm.BlockSize = 128;
-            rm.KeySize = 256;
-            rm.Key = key;
-            rm.Mode = CipherMode.CBC;
-            rm.Padding = PaddingMode.PKCS7;
+            var aes = new AesCryptoServiceProvider();
+            aes.BlockSize = 128;
+            aes.KeySize = 256;
+            aes.Key = key;
+            aes.Mode = CipherMode.CBC;
+            aes.Padding = PaddingMode.PKCS7;
 
             int top = 16;
 
@@ -145,13 +145,12 @@ namespace BarcodeCli
             }
 
             //  初期ベクトルをセットする
-            rm.IV = initializeVector;
+            aes.IV = initializeVector;
 
             //  複合化
-            using (ICryptoTransform decryptor = rm.CreateDecryptor())
+            using (ICryptoTransform decryptor = aes.CreateDecryptor())
             {
-                byte[] decrytedDatas = decryptor.TransformFinalBlock(buffer, initializeVector.Length, buffer.Length - initializeVector.Length);
-                return decrytedDatas;
+                return decryptor.TransformFinalBlock(buffer, initializeVector.Length, buffer.Length - initializeVector.Length);
             }
         }
     }
