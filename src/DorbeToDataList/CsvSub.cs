@@ -50,8 +50,7 @@ namespace DataList {
                         string pos = StreamCommandUtil.ReadWithTimer(ClientReader, ChildProcessConst.Timer);
                         string[] data = StreamCommandUtil.ReadStringArray(ClientReader, ChildProcessConst.Timer);
 
-                        string[] result = null;
-                        result = this.SetDataSync(int.Parse(pos), data);
+                        string[] result = this.SetDataSync(int.Parse(pos), data);
 
                         StreamCommandUtil.WriteStringArray(ClientWriter, result);
                         WriteOK();
@@ -137,18 +136,18 @@ namespace DataList {
         /// 初期化処理：接続元から設定を受信してCSVを読み込む
         /// </summary>
         private void Initialize() {
-            string header = StreamCommandUtil.ReadWithTimer(ClientReader, ChildProcessConst.Timer);
-            string fDir = StreamCommandUtil.ReadWithTimer(ClientReader, ChildProcessConst.Timer);
-            string split = StreamCommandUtil.ReadWithTimer(ClientReader, ChildProcessConst.Timer);
-            string fileGroup = StreamCommandUtil.ReadWithTimer(ClientReader, ChildProcessConst.Timer);
+            string variableLimit = StreamCommandUtil.ReadWithTimer(ClientReader, ChildProcessConst.Timer);
+            string csvFilePath = StreamCommandUtil.ReadWithTimer(ClientReader, ChildProcessConst.Timer);
+            string encoding = StreamCommandUtil.ReadWithTimer(ClientReader, ChildProcessConst.Timer);
+            string csvWorkDirPath = StreamCommandUtil.ReadWithTimer(ClientReader, ChildProcessConst.Timer);
             bool isEscape;
             if (!bool.TryParse(StreamCommandUtil.ReadWithTimer(ClientReader, ChildProcessConst.Timer), out isEscape)) {
                 // 解析できない場合は既定でエスケープする
                 isEscape = true;
             }
-            this.randomReader = new RandomAccessCSV(fDir, split, fileGroup, isEscape);
+            this.randomReader = new RandomAccessCSV(csvFilePath, encoding, csvWorkDirPath, isEscape);
 
-            this.isVariableLimitOver = this.randomReader.Initialize(bool.Parse(header));
+            this.isVariableLimitOver = this.randomReader.Initialize(bool.Parse(variableLimit));
 
             this.rowsCount = this.randomReader.GetSize();
             this.headers = this.randomReader.GetHeader();

@@ -35,14 +35,14 @@ namespace DataList.Odbc
                 //名前付きパイプ生成
                 pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut);
                 //C#Exe起動
-                var i = new ProcessStartInfo
+                var startInfo = new ProcessStartInfo
                 {
                     FileName = ExePath,
                     // ユーザー名に空白があっても一つの引数として渡す
                     Arguments = "\"" + pipePath + "\"",
                     UseShellExecute = false
                 };
-                process = Process.Start(i);
+                process = Process.Start(startInfo);
                 //Exe側から接続があるのを待つ
                 pipe.WaitForConnection();
             }
@@ -94,8 +94,8 @@ namespace DataList.Odbc
             for (int i = 0; i < colNum; i++)
             {
                 var type = ReadInt();
-                var row = ReadString();
-                var column = new ColumnInfo(type, row);
+                var name = ReadString();
+                var column = new ColumnInfo(type, name);
                 columnlist.Add(column);
             }
 
