@@ -34,8 +34,7 @@ namespace JABAgent
 
                 if (code >= 0)
                 {
-                    Message m = new Message();
-                    m = (Message)Marshal.PtrToStructure(lParam, typeof(Message));
+                    Message m = (Message)Marshal.PtrToStructure(lParam, typeof(Message));
                     if (m.Msg == javaHelloId)
                     {
                         if (IsExclusionJava(m.WParam))
@@ -142,9 +141,7 @@ namespace JABAgent
         private static bool IsExclusionJava(IntPtr hwnd)
         {
             NativeMethods.GetWindowThreadProcessId(hwnd, out uint pid);
-            string strTarget = pid.ToString();
-
-            Process process = Process.GetProcessById(int.Parse(strTarget));
+            Process process = Process.GetProcessById((int)pid);
 
             if (process != null && process.ProcessName.Contains("ProjectLibre"))
             {

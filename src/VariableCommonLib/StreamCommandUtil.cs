@@ -195,7 +195,7 @@ namespace VariableCommonLib
       Task<string> resultTask = streamReader.ReadLineAsync();
       if (Task.WhenAny(resultTask, Task.Delay(timer)).Result.Equals(resultTask))
       {
-        return resultTask.Result?.ToString();
+        return resultTask.Result;
       }
       else
       {
