@@ -283,7 +283,7 @@ namespace ChromeNativeMessagingHost.Installer
                         if (regKey != null)
                         {
                             regKey.DeleteSubKeyTree(string.Empty);
-                            }
+                        }
                     }
                 }
             }
