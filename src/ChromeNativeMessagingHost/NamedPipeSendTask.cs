@@ -32,7 +32,7 @@ namespace ChromeNativeMessagingHost
             lock (locker)
             {
                 // キューの上限より少なければ、追加する
-                if (messageQueue.Count <= MAX_QUEUE_SIZE)
+                if (messageQueue.Count < MAX_QUEUE_SIZE)
                 {
                     messageQueue.Enqueue(jsonMessage);
                 }
@@ -72,7 +72,11 @@ namespace ChromeNativeMessagingHost
                             NamedPipeUtil.sendMessage(message);
                         }
                     }
-                    catch (Exception) { }
+                    catch (Exception)
+                    {
+                        // 送れなかったメッセージの後に残っているメッセージも送る
+                        notifyEvent.Set();
+                    }
                 }
             });
 

@@ -18,6 +18,9 @@ namespace ChromeNativeMessagingHost
 
         private static NamedPipeClientStream stream = null;
 
+        /** 送信スレッドと終了通知の書き込みを排他するロックオブジェクト */
+        private static readonly object locker = new object();
+
         static private void CreateNamedPipe()
         {
             if (stream == null)
@@ -61,8 +64,11 @@ namespace ChromeNativeMessagingHost
 
             try
             {
-                bw.Write(headerValue);
-                bw.Flush();
+                lock (locker)
+                {
+                    bw.Write(headerValue);
+                    bw.Flush();
+                }
             }
             catch (IOException)
             {
@@ -111,8 +117,11 @@ namespace ChromeNativeMessagingHost
 
             try
             {
-                bw.Write(headerValue);
-                bw.Flush();
+                lock (locker)
+                {
+                    bw.Write(headerValue);
+                    bw.Flush();
+                }
             }
             catch (Exception)
             {

@@ -78,8 +78,9 @@ namespace ChromeNativeMessagingHost
                 }
                 return;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ShowError(ex, $"DorbeTo {(IsChrome ? "Chrome" : "Edge")} Native Messaging Host Error");
                 return;
             }
             finally{ }
@@ -187,7 +188,7 @@ namespace ChromeNativeMessagingHost
         {
             string outputpath = Directory.GetParent(Assembly.GetExecutingAssembly().Location)?.ToString() + "\\";
             string errorFilename = "error_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".log";
-            StreamWriter file = new StreamWriter(errorFilename, true);
+            StreamWriter file = new StreamWriter(outputpath + errorFilename, true);
 
             file.WriteLine("[" + title + "]");
             file.WriteLine("[message]");

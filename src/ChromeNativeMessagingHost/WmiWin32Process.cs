@@ -149,7 +149,7 @@ namespace ChromeNativeMessagingHost
             if (process.IsValid)
             {
                 WmiWin32Process parent;
-                int parentPid = process.ProcessId;
+                int parentPid = process.ParentId;
                 while (true)
                 {
                     parent = new WmiWin32Process(parentPid);

@@ -16,7 +16,7 @@ namespace FirefoxNativeMessagingHost
         {
             lock (locker)
             {
-                if (messageQueue.Count <= MAX_QUEUE_SIZE)
+                if (messageQueue.Count < MAX_QUEUE_SIZE)
                 {
                     messageQueue.Enqueue(jsonMessage);
                 }
@@ -50,7 +50,8 @@ namespace FirefoxNativeMessagingHost
                     }
                     catch (Exception)
                     {
-                        // DO NOTHING
+                        // 送れなかったメッセージの後に残っているメッセージも送る
+                        notifyEvent.Set();
                         continue;
                     }
                 }

@@ -11,6 +11,8 @@ namespace FirefoxNativeMessagingHost
         public static string CLIENT_PIPE_NAME = "DorbeToFirefoxMessagePipe_a2wa_" + Environment.UserName;
         public static string SERVER_PIPE_NAME = "DorbeToFirefoxMessagePipe_wa2a_" + Environment.UserName;
         private static NamedPipeClientStream stream = new NamedPipeClientStream(".", CLIENT_PIPE_NAME, PipeDirection.InOut);
+        // 送信スレッドと終了通知の書き込みを排他する
+        private static readonly object locker = new object();
 
         private NamedPipeUtil()
         {
@@ -36,8 +38,11 @@ namespace FirefoxNativeMessagingHost
             Array.Copy(messageBytes, 0, bytes, 8, messageBytes.Length);
             try
             {
-                writer.Write(bytes);
-                writer.Flush();
+                lock (locker)
+                {
+                    writer.Write(bytes);
+                    writer.Flush();
+                }
             }
             catch (System.IO.IOException)
             {
@@ -75,8 +80,11 @@ namespace FirefoxNativeMessagingHost
             Array.Copy(commandBytes, 0, bytes, 4, 4);
             try
             {
-                writer.Write(bytes);
-                writer.Flush();
+                lock (locker)
+                {
+                    writer.Write(bytes);
+                    writer.Flush();
+                }
             }
             catch (System.Exception)
             {

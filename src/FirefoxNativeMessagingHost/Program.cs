@@ -66,8 +66,9 @@ namespace FirefoxNativeMessagingHost
                     myEvent.Set();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ShowError(ex, "DorbeTo Firefox Native Messaging Host Error");
                 return;
             }
             finally

@@ -18,24 +18,25 @@ namespace DorbeTo.Tests.NativeMessaging
 
         internal readonly Process Process;
         private readonly string browserDir;
+        private readonly string a2waName;
         private readonly string wa2aName;
-        private readonly NamedPipeServerStream a2wa;
-        private readonly Task a2waConnected;
+        private NamedPipeServerStream a2wa;
+        private Task a2waConnected;
         private NamedPipeClientStream wa2a;
 
         /// <summary>
         /// browser: chrome.exe / msedge.exe(その名の sh が mono でホストを起動して待つ)、firefox。
-        /// appListening: false ならアプリは a2wa を待ち受けない
+        /// appListening: false ならアプリは AppListen まで a2wa を待ち受けない
         /// </summary>
         internal HostSession(string browser, bool appListening = true)
         {
             string kind = browser == "chrome.exe" ? "Chrome" : browser == "msedge.exe" ? "Edge" : "Firefox";
             string pipeName = "DorbeTo" + kind + "MessagePipe_{0}_" + Environment.UserName;
             wa2aName = string.Format(pipeName, "wa2a");
+            a2waName = string.Format(pipeName, "a2wa");
             if (appListening)
             {
-                a2wa = new NamedPipeServerStream(string.Format(pipeName, "a2wa"), PipeDirection.InOut);
-                a2waConnected = a2wa.WaitForConnectionAsync();
+                AppListen();
             }
             if (kind == "Firefox")
             {
@@ -95,6 +96,15 @@ namespace DorbeTo.Tests.NativeMessaging
             byte[] message = BigEndian((uint)body.Length).Concat(BigEndian(command)).Concat(body).ToArray();
             wa2a.Write(message, 0, message.Length);
             wa2a.Flush();
+        }
+
+        /// <summary>
+        /// アプリが a2wa を待ち受け始める
+        /// </summary>
+        internal void AppListen()
+        {
+            a2wa = new NamedPipeServerStream(a2waName, PipeDirection.InOut);
+            a2waConnected = a2wa.WaitForConnectionAsync();
         }
 
         /// <summary>

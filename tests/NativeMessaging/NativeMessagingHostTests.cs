@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
@@ -147,12 +150,53 @@ namespace DorbeTo.Tests.NativeMessaging
         }
 
         /// <summary>
-        /// Chrome にも Edge にも起動されていない Chrome ホストはすぐ終わり、何も書かない
+        /// アプリが待ち受けるまで送信キューは 100 件まで溜め、アプリに送れないメッセージは飛ばして残りを送る
+        /// </summary>
+        [Theory, InlineData("chrome.exe"), InlineData("firefox")]
+        public void QueueHoldsAHundredAndSkipsUnsendableMessage(string browser)
+        {
+            using (var host = new HostSession(browser, appListening: false))
+            {
+                host.AppSend(StartRecord, Title);
+                Assert.Equal("start_record", Parse(host.Receive())["command"]);
+                host.Send(Action(Title, "http://example.test/0"));
+                // 送信スレッドが 0 を取り出して接続を待ち始めてから、送れない 2 件と 150 件を溜める
+                Thread.Sleep(1000);
+                string unsendable = "{\"command\":\"unknown\",\"pagetitle\":\"" + Title + "\",\"url\":\"http://example.test/\"}";
+                host.Send(unsendable);
+                host.Send(unsendable);
+                for (int i = 1; i <= 150; i++)
+                {
+                    host.Send(Action(Title, "http://example.test/" + i));
+                }
+                Thread.Sleep(1000);
+                host.AppListen();
+                for (int i = 0; i < 99; i++)
+                {
+                    Assert.Equal("http://example.test/" + i, Parse(host.AppReceive(out _))["url"]);
+                }
+                host.Send(Action(Title, "http://example.test/last"));
+                Assert.Equal("http://example.test/last", Parse(host.AppReceive(out _))["url"]);
+            }
+        }
+
+        /// <summary>
+        /// Chrome にも Edge にも起動されていない Chrome ホストは、自分の名前が chrome.exe でもすぐ終わり、何も書かない
         /// </summary>
         [Fact]
         public void ChromeHostStartedByNeitherBrowserEnds()
         {
-            using (var process = Programs.Start("ChromeNativeMessagingHost.exe"))
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            File.Copy("/usr/bin/mono", Path.Combine(dir, "chrome.exe"));
+            var asChrome = new ProcessStartInfo(Path.Combine(dir, "chrome.exe"), "\"" + Path.Combine(Programs.BinDir, "ChromeNativeMessagingHost.exe") + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                WorkingDirectory = Programs.BinDir,
+            };
+            foreach (var start in new Func<Process>[] { () => Programs.Start("ChromeNativeMessagingHost.exe"), () => Process.Start(asChrome) })
+            using (var process = start())
             {
                 try
                 {
@@ -167,6 +211,7 @@ namespace DorbeTo.Tests.NativeMessaging
                     }
                 }
             }
+            Directory.Delete(dir, true);
         }
     }
 }
