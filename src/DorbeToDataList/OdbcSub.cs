@@ -137,12 +137,13 @@ namespace DataList {
 
                         // タイムゾーンと時刻のフォーマットの変更
                     } else if (cmd.Equals(StreamCommandUtil.SyncUpdateTimeZoneOrTimeFormatCommand)) {
-                        timeZoneFormats.Clear();
                         try {
                             var timeZoneInfo = StreamCommandUtil.ReadTimeZoneInfo(NetworkStream, ChildProcessConst.Timer);
+                            timeZoneFormats.Clear();
                             HoldTimeZoneandTimeFormat(timeZoneInfo);
                         } catch (Exception e) {
                             WriteError(e);
+                            continue;
                         }
                         WriteOK();
                     } else {

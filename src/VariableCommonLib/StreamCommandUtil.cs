@@ -69,6 +69,14 @@ namespace VariableCommonLib
     /// エスケープ変換時の改行コード用文字列（Line feed。 LF）。
     /// </summary>
     private static readonly string EscapeLF = "\\n";
+    /// <summary>
+    /// バックスラッシュ。
+    /// </summary>
+    private static readonly string BackSlash = "\\";
+    /// <summary>
+    /// エスケープ変換時のバックスラッシュ。
+    /// </summary>
+    private static readonly string EscapeBackSlash = "\\\\";
 
     /// <summary>
     /// エスケープバックスラッシュ通常検索用の文字列。
@@ -114,7 +122,8 @@ namespace VariableCommonLib
         {
           streamWriter.WriteLine(Escaped);
 
-          // エスケープシーケンスに置換
+          // エスケープシーケンスに置換(元のバックスラッシュもエスケープ)
+          targetStr = targetStr.Replace(BackSlash, EscapeBackSlash);
           targetStr = Regex.Replace(targetStr, CR, EscapeCR);
           targetStr = Regex.Replace(targetStr, LF, EscapeLF);
         }
@@ -163,9 +172,9 @@ namespace VariableCommonLib
         // エスケープシーケンス処理
         if (escapedFlag.Equals(Escaped.ToString()))
         {
-          // エスケープシーケンスから元に戻す
-          targetStr = Regex.Replace(targetStr, StrEscapeCR, CR);
-          targetStr = Regex.Replace(targetStr, StrEscapeLF, LF);
+          // エスケープシーケンスから元に戻す(先頭から順に1つずつ)
+          targetStr = Regex.Replace(targetStr, StrEscapeCR + "|" + StrEscapeLF + "|" + Regex.Escape(EscapeBackSlash),
+            match => match.Value.Equals(EscapeCR) ? CR : match.Value.Equals(EscapeLF) ? LF : BackSlash);
           returnData[index] = targetStr;
         }
         else

@@ -40,6 +40,11 @@ namespace DorbeTo.Tests.DataList
                 Assert.Equal(new[] { "9", "b", "new" }, app.SetData(1, "9", null, "new"));
                 Assert.Equal("OK", app.Line());
                 Assert.Equal(new[] { "9", "b", "new" }, app.Read(1));
+                // 改行とともに \n の文字(Windows のパス)を含む値もそのまま
+                string[] path = { "1", "Smith, J", "C:\\new\r\nnote" };
+                Assert.Equal(path, app.SetData(0, null, null, path[2]));
+                Assert.Equal("OK", app.Line());
+                Assert.Equal(path, app.Read(0));
                 app.Remove();
             }
         }

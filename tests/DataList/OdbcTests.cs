@@ -161,6 +161,12 @@ namespace DorbeTo.Tests.DataList
                 SendTimeZone(app, "yyyy-MM-dd HH:mm");
                 Assert.Equal("OK", app.Line());
                 Assert.Equal("2024-03-03 04:05", app.Read(2)[2]);
+                // 時刻情報でないものは ERR だけで、フォーマットはそのまま
+                app.Send(StreamCommandUtil.SyncUpdateTimeZoneOrTimeFormatCommand);
+                Thread.Sleep(1000);
+                new BinaryFormatter().Serialize(app.Stream, "UTC");
+                Assert.StartsWith("ERR", app.Line());
+                Assert.Equal("2024-03-03 04:05", app.Read(2)[2]);
             }
             // 表名に ; 、存在しないデータソース:コマンドループの前に ERR
             foreach (var args in new[] { new[] { Dsn, "items; DROP TABLE items" }, new[] { "nosuch", "items" } })
