@@ -77,10 +77,10 @@ namespace JABAgent
         }
         public static void Ex()
         {
+            Application.ApplicationExit += new EventHandler(ExitHandler);
             while (ExFlg)
             {
                 ExFlg = false;
-                Application.ApplicationExit += new EventHandler(ExitHandler);
                 Application.Run();
                 if (ExFlg)
                 {

@@ -61,6 +61,10 @@ namespace JPathCapture
 									oac = child;
 									aci = aco;
 								}
+								else if (child != 0)
+								{
+									JavaHook.ReleaseJavaObject(child);
+								}
 							}
 
 							if (bJPathFormat)
@@ -251,7 +255,7 @@ namespace JPathCapture
 							}
 							else
 							{
-								jpatharray = "/," + EscapeContents(aci.Name);
+								jpatharray = (string.IsNullOrEmpty(jpatharray) ? "/" : jpatharray) + "," + EscapeContents(aci.Name);
 							}
 						}
 						else

@@ -19,6 +19,7 @@ namespace JPathCapture
 		private TableLayoutPanel HeaderPanel;
 		private Panel HeaderNamePanel;
 		private Point mousePoint;
+		private System.IO.Stream imageStream;
 
 		#region Windows フォーム デザイナーで生成されたコード
 		/// <summary>
@@ -30,6 +31,12 @@ namespace JPathCapture
 			if (disposing && (components != null))
 			{
 				components.Dispose();
+			}
+			if (disposing)
+			{
+				// 表示した画像とその読み込み元のストリームを解放
+				this.DialogImage.Image?.Dispose();
+				this.imageStream?.Dispose();
 			}
 			base.Dispose(disposing);
 		}

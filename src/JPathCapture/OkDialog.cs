@@ -41,7 +41,8 @@ namespace JPathCapture
 		{
 			var assm = Assembly.GetExecutingAssembly();
 
-			this.DialogImage.Image = new Bitmap(assm.GetManifestResourceStream(assm.GetName().Name + ".Resources.main_201.png"));
+			this.imageStream = assm.GetManifestResourceStream(assm.GetName().Name + ".Resources.main_201.png");
+			this.DialogImage.Image = new Bitmap(this.imageStream);
 			this.HeaderName.Text = Properties.Resources.viewErrorTitle;
 			this.HeaderName.Font = SystemInformation.MenuFont;
 			this.MessageLabel.Font = SystemInformation.MenuFont;

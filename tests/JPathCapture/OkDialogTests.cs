@@ -68,16 +68,20 @@ namespace DorbeTo.Tests.JPathCapture
         {
             string header = null, label = null;
             Size? image = null;
+            Image picture = null;
             Show("ファイルが見つかりません。", dialog =>
             {
                 header = Find<Label>(dialog, "HeaderName").Text;
                 label = Find<Label>(dialog, "MessageLabel").Text;
-                image = Find<PictureBox>(dialog, "DialogImage").Image?.Size;
+                picture = Find<PictureBox>(dialog, "DialogImage").Image;
+                image = picture?.Size;
                 Find<Button>(dialog, "OkButton").PerformClick();
             });
             Assert.Equal("エラー", header);
             Assert.Equal("ファイルが見つかりません。", label);
             Assert.Equal(new Size(32, 32), image);
+            // 閉じたダイアログの画像は解放されている
+            Assert.Throws<ArgumentException>(() => picture.Width);
         }
 
         [Fact]

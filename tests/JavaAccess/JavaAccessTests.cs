@@ -37,6 +37,8 @@ namespace DorbeTo.Tests.JavaAccess
             "\t\trow,,200,220,200,20",
             "\t\t\tlabel,A2,200,220,100,20",
             "\t\t\tlabel,B2,300,220,100,20",
+            "\tpanel,Form,200,300,200,100",
+            "\t\ttext,Name,210,310,180,30,enabled,editable",
         };
 
         static JavaAccessTests()
@@ -56,6 +58,8 @@ namespace DorbeTo.Tests.JavaAccess
             (10, 125, "/frame,Main/list,Fruits,1", "list"),
             (310, 110, "/frame,Main/page tab list,Tabs,2", "page tab list"),
             (20, 220, "/frame,Main/panel,,3/text,Input,0", "text"),
+            // 同じロールで名前の違う兄弟と別ロールの兄弟がある親は、ロールと名前で表す
+            (220, 320, "/frame,Main/panel,Form/text,Name,0", "text"),
             (-5, 10, "", ""),
         };
 
@@ -114,7 +118,7 @@ namespace DorbeTo.Tests.JavaAccess
             Assert.True(hook.Start());
             long top = hook.GetAccessibleContextFromHWND(new IntPtr(1));
             AccessibleContextInfo info = hook.GetAccessibleContextInfo(top);
-            Assert.Equal(("frame", "Main", -1, 5, 400, 400), (info.RoleEnUS, info.Name, info.IndexInParent, info.ChildrenCount, info.Width, info.Height));
+            Assert.Equal(("frame", "Main", -1, 6, 400, 400), (info.RoleEnUS, info.Name, info.IndexInParent, info.ChildrenCount, info.Width, info.Height));
             Assert.True(info.IsVisible && info.IsEnabled && !info.IsChecked);
 
             long text = hook.GetAccessibleChildFromContext(hook.GetAccessibleChildFromContext(top, 3), 0);

@@ -38,6 +38,10 @@ namespace JPathCapture
                                     ac = childac;
                                     aci = childaci;
                                 }
+                                else if (childac != 0)
+                                {
+                                    JavaHook.ReleaseJavaObject(childac);
+                                }
                             }
 
                             if (bJPathFormat)
@@ -219,7 +223,10 @@ namespace JPathCapture
                             }
                             else
                             {
-                                prev = "/";
+                                if (string.IsNullOrEmpty(prev))
+                                {
+                                    prev = "/";
+                                }
                                 prev = prev + ",";
                                 prev = prev + EscapeContents(aci.Name);
                             }
