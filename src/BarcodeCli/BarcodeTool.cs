@@ -261,7 +261,7 @@ namespace BarcodeCli
                 using (MemoryStream ms = new MemoryStream())
                 {
                     bmp.Save(ms, ImageFormat.Bmp);
-                    bytes = ms.GetBuffer();
+                    bytes = ms.ToArray();
                 }
             }
 

@@ -100,6 +100,7 @@ namespace Exporting {
             FileStream fs = File.OpenRead(fileName);
             byte[] bytes = new byte[fs.Length];
             fs.Read(bytes, 0, (int)fs.Length);
+            fs.Dispose();
             MemoryStream stream = new MemoryStream(bytes);
             stream.Position = 0;
             var byteStream = await ToRandomAccessStreamAsync(stream);
@@ -143,6 +144,12 @@ namespace Exporting {
                 }
             } else {
                 ocrEngine = OcrEngine.TryCreateFromUserProfileLanguages();
+            }
+            // 使える OCR の言語がなければエンジンは作られない
+            if (ocrEngine == null) {
+                Console.Error.WriteLine(StringTable.GetString12());
+                ImageExporter.ExitCode = 2;
+                return null;
             }
             return await ocrEngine.RecognizeAsync(bitmap);
         }

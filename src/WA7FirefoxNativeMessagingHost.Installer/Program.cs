@@ -188,7 +188,7 @@ namespace FirefoxNativeMessagingHost.Installer
                 {
                     if (!string.IsNullOrEmpty(lastID))
                     {
-                        DeleteRegistry(Path.Combine(REG_KEY_FOR_FIREFOX_POLICY_EXTENSIONSETTINGS, lastID));
+                        ret &= DeleteRegistry(Path.Combine(REG_KEY_FOR_FIREFOX_POLICY_EXTENSIONSETTINGS, lastID));
                     }
                 }
                 catch (Exception)

@@ -70,6 +70,8 @@ namespace DorbeTo.Tests.BarcodeCli
         {
             const string text = "こんにちは、DorbeTo 123";
             Assert.Equal(Success, Run(Write("-qr", text, level: "M:15%"), out byte[] image));
+            // BMP ヘッダーの長さどおりで、後ろに余分なバイトがない
+            Assert.Equal(BitConverter.ToInt32(image, 2), image.Length);
             Assert.Equal(text, ReadBack(image));
         }
 
