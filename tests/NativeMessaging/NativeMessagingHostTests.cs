@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Web.Script.Serialization;
@@ -187,16 +185,10 @@ namespace DorbeTo.Tests.NativeMessaging
         public void ChromeHostStartedByNeitherBrowserEnds()
         {
             string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
-            File.Copy("/usr/bin/mono", Path.Combine(dir, "chrome.exe"));
-            var asChrome = new ProcessStartInfo(Path.Combine(dir, "chrome.exe"), "\"" + Path.Combine(Programs.BinDir, "ChromeNativeMessagingHost.exe") + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                WorkingDirectory = Programs.BinDir,
-            };
-            foreach (var start in new Func<Process>[] { () => Programs.Start("ChromeNativeMessagingHost.exe"), () => Process.Start(asChrome) })
-            using (var process = start())
+            string asChrome = Path.Combine(dir, "chrome.exe");
+            File.Copy("/usr/bin/mono", asChrome);
+            foreach (var mono in new[] { "mono", asChrome })
+            using (var process = Programs.Start("ChromeNativeMessagingHost.exe", mono: mono))
             {
                 try
                 {

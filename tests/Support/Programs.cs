@@ -19,10 +19,11 @@ namespace DorbeTo.Tests
 
         /// <summary>
         /// 標準入出力をリダイレクトしてプログラムを起動する。user があれば利用者名(USER)をそれにする。
+        /// mono: 起動する mono(別名の写しで、プロセス名を変えるため)
         /// </summary>
-        internal static Process Start(string exe, string arguments = "", string workDir = null, string user = null)
+        internal static Process Start(string exe, string arguments = "", string workDir = null, string user = null, string mono = "mono")
         {
-            var info = new ProcessStartInfo("mono", "--debug \"" + Path.Combine(BinDir, exe) + "\" " + arguments)
+            var info = new ProcessStartInfo(mono, "--debug \"" + Path.Combine(BinDir, exe) + "\" " + arguments)
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
